@@ -1,0 +1,69 @@
+using DeviceDataProvider;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace SetupTool
+{
+    public class TestFirmwareUpdator
+    {
+        private Thread upgradeThread;
+        private FirmwareUpdateState currentStatus;
+        private int currentPercent;
+        private string serialKey;
+        private TestDeviceDataProvider provider;
+
+        public void StartUpdate(string serialKey, TestDeviceDataProvider provider)
+        {
+            upgradeThread = new Thread(PerformUpgrade);
+            upgradeThread.Start();
+            this.serialKey = serialKey;
+            this.provider = provider;
+        }
+
+        private void PerformUpgrade()
+        {
+            // Each stage maps to the percentage reported while that stage is current.
+            var states = new Dictionary<FirmwareUpdateState, int>
+            {
+                { FirmwareUpdateState.NotStarted, 0},
+                { FirmwareUpdateState.Verifying, 1},
+                { FirmwareUpdateState.Sent, 10},
+                { FirmwareUpdateState.Storing, 30},
+                { FirmwareUpdateState.Verified, 60},
+                { FirmwareUpdateState.Cleanup, 80},
+                { FirmwareUpdateState.Committed, 99},
+                { FirmwareUpdateState.Complete, 100},
+            };
+            foreach (var state in states)
+            {
+                currentStatus = state.Key;
+                currentPercent = state.Value;
+
+                // At Committed the device is unplugged for six seconds and then plugged back in. A
+                // caller polling during this time sees 99 percent for about eight seconds in all.
+                if (currentStatus == FirmwareUpdateState.Committed)
+                {
+                    provider.UnplugDevice(serialKey);
+                    Thread.Sleep(6000);
+                    provider.PlugInDevice(serialKey);
+                }
+                // Each stage stays visible for two seconds. Complete is the last stage set, so it
+                // is still reported after the thread ends.
+                Thread.Sleep(2000);
+            }
+        }
+
+        public FirmwareUpdateStatus GetUpdateState()
+        {
+            return new FirmwareUpdateStatus
+            {
+                percent  = currentPercent,
+                state = currentStatus,
+            };
+        }
+        public void StopUpdate(string serialKey)
+        {
+            upgradeThread.Abort();
+        }
+    }
+}
