@@ -5,7 +5,6 @@ using UInt8 = System.Byte;
 using UInt16 = System.UInt16;
 using UInt32 = System.UInt32;
 using System.Collections.Generic;
-using HsEng;
 using HsHid;
 
 namespace HeadsetApi
@@ -23,8 +22,8 @@ namespace HeadsetApi
         public delegate void HsEvtDelegate(string serialNumber, UsbCcApiCallBackType callBack, UInt8 HsEvt, UInt32 callId);
         public event HsEvtDelegate HsEvent;
         /// <summary>
-        /// This is separate from SelectedDevice, so call-control mail is sent and received through
-        /// this device, while reject mails go through SelectedDevice.
+        /// This is separate from SelectedDevice, so call-control mail, rejects included, is sent and
+        /// received through this device.
         /// </summary>
         public HsHidDevice SelectedCCDevice;
         private LogCallbackType mInstance;
@@ -154,8 +153,8 @@ namespace HeadsetApi
             logger.Trace("Entering function HsCallControl_SendCommandReject: cmd = "+cmd.ToString());
             UsbCcApiStatusType ret = UsbCcApiStatusType.SUCCESS;
             byte MailSize = 0;
-            logger.Trace("Using device with serial number: {0}", SelectedDevice.serialNumber);
-            ret = HsCallControlCpp_GetRejMailSize(SelectedDevice.serialNumber, logCallback, err, ref MailSize);
+            logger.Trace("Using device with serial number: {0}", SelectedCCDevice.serialNumber);
+            ret = HsCallControlCpp_GetRejMailSize(SelectedCCDevice.serialNumber, logCallback, err, ref MailSize);
             if (ret != UsbCcApiStatusType.SUCCESS)
             {
                 logger.Warn("Getting reject mail size for err/cmd {0}/{1} failed with error {2}", err, cmd, ret);
@@ -176,20 +175,20 @@ namespace HeadsetApi
             
             UInt8[] data = new UInt8[MailSize];
             
-            ret = HsCallControlCpp_GenerateCommandRejectMail(SelectedDevice.serialNumber, logCallback, cmd, err, ptr, MailSize);
+            ret = HsCallControlCpp_GenerateCommandRejectMail(SelectedCCDevice.serialNumber, logCallback, cmd, err, ptr, MailSize);
             if (ret == UsbCcApiStatusType.SUCCESS)
             {
                 logger.Trace("CommandRejectMail {0} generated: {1}", Enum.GetName(typeof(UsbCcApiErrType), err), Enum.GetName(typeof(UsbCcApiStatusType), ret));
                 Console.WriteLine("CommandRejectMail {0} generated: {1}", Enum.GetName(typeof(UsbCcApiErrType), err), Enum.GetName(typeof(UsbCcApiStatusType), ret));
                 Marshal.Copy(ptr, data, 0, MailSize);
                 Marshal.FreeHGlobal(ptr);
-                if (SelectedDevice.Write(1, 1, data))
+                if (SelectedCCDevice.Write(1, 1, data))
                 {
-                    logger.Info("USB_CC_API_SP_COMMAND_REJ-->{0} sent successfully to {1} ({2})", cmd.ToString(), DeviceTypeVariantString(SelectedDevice), SelectedDevice.serialNumber); 
+                    logger.Info("USB_CC_API_SP_COMMAND_REJ-->{0} sent successfully to {1} ({2})", cmd.ToString(), DeviceTypeVariantString(SelectedCCDevice), SelectedCCDevice.serialNumber); 
                 }
                 else
                 {
-                    logger.Error("USB_CC_API_SP_COMMAND_REJ-->{0} not sent to {1} ({2})", cmd.ToString(), DeviceTypeVariantString(SelectedDevice), SelectedDevice.serialNumber);
+                    logger.Error("USB_CC_API_SP_COMMAND_REJ-->{0} not sent to {1} ({2})", cmd.ToString(), DeviceTypeVariantString(SelectedCCDevice), SelectedCCDevice.serialNumber);
                     return UsbCcApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
             }

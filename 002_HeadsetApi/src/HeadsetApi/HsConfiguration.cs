@@ -1,4 +1,3 @@
-using DfuApi;
 using HsHid;
 using NLog;
 using NLog.Config;
@@ -12,7 +11,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using UsbCfgApi;
 
 namespace HeadsetApi
 {
@@ -896,7 +894,7 @@ namespace HeadsetApi
       logger.Trace("Using device with serial number: {0}", SelectedDevice.serialNumber);
 
       UsbCfgApiStatusType retVal = UsbCfgApiStatusType.SUCCESS;
-      EhsSetting ehsSetting = new DfuApi.EhsSetting();
+      EhsSetting ehsSetting = new EhsSetting();
       List<List<byte>> settings = new List<List<byte>>();
 
       if (!ehsSetting.getEhsSettings(ref settings, phoneName))

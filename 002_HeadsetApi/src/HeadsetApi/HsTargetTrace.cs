@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using UInt8 = System.Byte;
 using UInt16 = System.UInt16;
 using UInt32 = System.UInt32;
-using HsEng;
 using HsHid;
 
 namespace HeadsetApi

@@ -12,7 +12,8 @@ namespace HeadsetApi
         PC_USB_CC_API_SP_COMMAND_RES = 0x9B01,
         PC_USB_CC_API_HS_COMMAND_REQ,
         PC_USB_CC_API_HS_COMMAND_CFM,
-        PC_USB_CC_API_COMMAND_REJ
+        PC_USB_CC_API_COMMAND_REJ,
+        PC_USB_CC_API_COMMAND_SUPP_CAP
     }
 
     public enum UsbCcApiStatusType : byte

@@ -176,6 +176,12 @@ namespace HeadsetApi
         ALVOVIK_3741PP,
         ALVOVIK_7254,
         UNKNOWN,
+        ALVOVIK_7852,
+        ALVOVIK_7851,
+        ALVOVIK_7411,
+        ALVOVIK_7412,
+        ALVOVIK_7431PP,
+        ALVOVIK_7441PP,
 
         /// <summary>
         /// UNSUPPORTED is 0xfe and NO_DEVICE follows at 0xff.

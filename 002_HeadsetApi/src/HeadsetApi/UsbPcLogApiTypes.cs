@@ -6,7 +6,10 @@ namespace HeadsetApi
 
         PC_USB_PC_LOG_API_COMMAND_IND = 0x9C00,
         PC_USB_PC_LOG_API_COMMAND_RES = 0x9C01,
-        PC_USB_PC_LOG_API_COMMAND_REJ = 0x9C02
+        PC_USB_PC_LOG_API_COMMAND_REJ = 0x9C02,
+        PC_USB_PC_LOG_API_CONFIG_GET,
+        PC_USB_PC_LOG_API_CONFIG_SET,
+        PC_USB_PC_LOG_API_CMD_EXECUTE
     }
 
     public enum UsbPcLogApiStatusType : byte

@@ -21,6 +21,10 @@ namespace HsHid
         /// </summary>
         DEVICE_REMOVED,
         /// <summary>
+        ///  Device enumeration failed
+        /// </summary>
+        USB_HID_ERROR_ENUMERATION_FAIL,
+        /// <summary>
         /// Max
         /// </summary>
         MAX
