@@ -1,5 +1,4 @@
 using DeviceDataProvider;
-using DranerelInstrumentsModule.Proxy.Enums;
 using System;
 
 namespace DeviceDataProvider

@@ -6,6 +6,9 @@ using System.Timers;
 
 namespace DeviceDataProvider
 {
+    /// <summary>Pad numbers the firmware update callbacks report: front pad = base, pass pad = headset.</summary>
+    public enum LidAccessoryType : ushort { LID_ACCESSORY_FRONT_PAD = 0, LID_ACCESSORY_PASS_PAD = 1 }
+
     /// <summary>
     /// Per-pad firmware update state. Null fields mean no callback has reported that value since
     /// the last reset in SetFwuEnabled.
@@ -128,7 +131,8 @@ namespace DeviceDataProvider
 
 
         /// <summary>
-        /// Returns null once the callback timer has expired, so callers see a stalled update.
+        /// Returns null before any update has started and once the callback timer has expired, so
+        /// callers see a stalled update.
         /// Otherwise it returns a copy taken under the lock, so later callbacks do not change what
         /// the caller holds.
         /// </summary>
@@ -136,9 +140,7 @@ namespace DeviceDataProvider
         {
             lock (callbackDataLock)
             {
-                // Requires SetFwuEnabled(true) to have run at least once, since timer is null
-                // until then.
-                if (timer.Expired)
+                if (timer == null || timer.Expired)
                 {
                     return null;
                 }
@@ -245,7 +247,7 @@ namespace DeviceDataProvider
                         }
                         // A Done status from either pad disables the update, so a later presence
                         // notice does not start it again.
-                        if (status == FwuDeviceStatusType.FwuDeviceStatusDone)
+                        if (status == FwuDeviceStatusType.DS_UP_TO_DATE)
                         {
                             fwuEnabled = false;
                         }

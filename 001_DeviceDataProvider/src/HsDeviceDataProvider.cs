@@ -350,9 +350,8 @@ namespace DeviceDataProvider
             List<DeviceInfo> compatibleDevices;
             HsConfiguration.FindCompatibleDevicesLite(out compatibleDevices);
 
-            // Devices under firmware update are left out. The check uses the full serial number,
-            // not the key.
-            foreach (DeviceInfo compatibleDevice in compatibleDevices.Where(d => !IsFWUEnabled(d.SerialNumber)))
+            // Devices under firmware update are left out.
+            foreach (DeviceInfo compatibleDevice in compatibleDevices.Where(d => !IsFWUEnabled(MakeSerialKey(d.SerialNumber))))
             {
                 string serialKey = MakeSerialKey(compatibleDevice.SerialNumber);
 
@@ -380,7 +379,7 @@ namespace DeviceDataProvider
             // FindCompatibleDevices() takes time to execute if called the first time after a device has been attached.
             List<DeviceInfo> compatibleDevices;
             // IsFWUEnabled is passed as a filter so that devices under update are not queried.
-            HsConfiguration.FindCompatibleDevices(out compatibleDevices, IsFWUEnabled);
+            HsConfiguration.FindCompatibleDevices(out compatibleDevices, s => IsFWUEnabled(MakeSerialKey(s)));
 
             foreach (DeviceInfo compatibleDevice in compatibleDevices)
             {
@@ -519,86 +518,86 @@ namespace DeviceDataProvider
             var config = GetDeviceContext(serialKey).config;
 
             // General settings.
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsAudioDetect);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.AUTO_MUTE);
             if (value < 2)
             {
                 settings.General.AutoMute = Convert.ToBoolean(value);
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsPowerMode);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.POWER_MODE);
             if (value < 4)
             {
                 settings.General.PowerMode = (PowerModeType)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsTimeFormat);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.BASE_TIME_FORMAT);
             if (value < 4)
             {
                 settings.General.BaseTimeFormat = (BaseTimeFormat)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsAutoAnswer);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.AUTO_ANSWER);
             if (value < 2)
             {
                 settings.General.AutoAnswer = Convert.ToBoolean(value);
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsSecondaryDeregisterAtHookon);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.DEREGISTER_AT_HOOK_ON);
             if (value < 2)
             {
                 settings.General.SecondaryDeregisterAtHookon = Convert.ToBoolean(value);
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsLeftRightSelect);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.POWER_LEVELS_FP);
             if (value < 7)
             {
                 settings.General.PowerLevelsFP = (PowerLevelsType)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsActiveAudioDevice);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.ACTIVE_AUDIO_DEVICE);
             if (value < 3)
             {
                 settings.General.ActiveAudioDevice = (ActiveAudioDeviceType)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsFarendReductionLevel);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.NOISE_REDUCTION);
             if (value < 2)
             {
                 settings.General.NoiseReduction = Convert.ToBoolean(value);
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsAncActiveStatus);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.ANC);
             if (value < 2)
             {
                 settings.General.ANC = Convert.ToBoolean(value);
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsAncOnSettings);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.ANC_ON_SETTINGS);
             if (value < 2)
             {
                 settings.General.AncOnSettings = (AncOnSettingsType)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsSilentModeCfg);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.SILENT_MODE);
             if (value < 2)
             {
                 // Silent mode alone does not set settingsExist. It is returned only when another
                 // general setting also exists.
                 settings.General.SilentMode = (SilentModeType)value;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsSilentModeUpdate);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.SILENT_CHARGING);
             if (value < 2)
             {
                 settings.General.SilentCharging = (SilentChargingType)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsEqualizerMode);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.EQUALIZER);
             if (value < 3)
             {
                 settings.General.Equalizer = (EqualizerType)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsHsRingtone);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.RING_TONE);
             if (value < 5)
             {
                 if (settings.General.EHSSettings == null)
@@ -608,13 +607,13 @@ namespace DeviceDataProvider
                 settings.General.EHSSettings.RingToneHeadset = (RingToneType)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingRingtoneComputer);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.RING_TONE_SPK);
             if (value < 5)
             {
                 settings.General.RingToneBase = (RingToneType)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsBaseRingVolume);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.RINGER_VOLUME);
             if (value < 6)
             {
                 if (settings.General.EHSSettings == null)
@@ -626,7 +625,7 @@ namespace DeviceDataProvider
                 settings.General.EHSSettings.RingerVolumeHeadset = value + 1;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsRingtoneVolumeComputer);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.RINGER_VOLUME_SPK);
             if (value < 6)
             {
                 settings.General.RingerVolumeBase = value + 1;
@@ -635,7 +634,7 @@ namespace DeviceDataProvider
             string phoneName = string.Empty;
             string sliderPos = string.Empty;
             UsbCfgApiStatusType status = config.HsConfiguration_GetPhoneNameAndSliderPos(ref phoneName, ref sliderPos);
-            if (status == UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status == UsbCfgApiStatusType.SUCCESS)
             {
                 if (settings.General.EHSSettings == null)
                 {
@@ -646,7 +645,7 @@ namespace DeviceDataProvider
                 settingsExist = true;
                 logger.Debug("Success, phone name and slider position found, phoneName=\"{0}\", sliderPosition=\"{1}\"", phoneName, sliderPos);
             }
-            else if (status == UsbCfgApiStatusType.UsbCfgApiStatusHeadsetNotProvisioned)
+            else if (status == UsbCfgApiStatusType.EHS_NOT_SUPPORTED)
             {
                 if (settings.General.EHSSettings == null)
                 {
@@ -655,7 +654,7 @@ namespace DeviceDataProvider
                 settings.General.EHSSettings.PhoneName = null;
                 logger.Debug("EHS not supported, status={0}", status);
             }
-            else if (status == UsbCfgApiStatusType.UsbCfgApiStatusHostNotProvisioned)
+            else if (status == UsbCfgApiStatusType.EHS_DEFAULT_VALUES)
             {
                 logger.Debug("EHS default values used, status={0}", status);
                 if (settings.General.EHSSettings == null)
@@ -676,19 +675,19 @@ namespace DeviceDataProvider
                 }
                 settings.General.EHSSettings.PhoneName = null;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsToneVolume);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.TONE_VOLUME);
             if (value < 3)
             {
                 settings.General.ToneVolume = (ToneVolumeType)value;
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsAnnounceCallerId);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.ANNOUNCE_NEW_CONF_MEMBER);
             if (value < 2)
             {
                 settings.General.AnnounceNewConferenceMember = Convert.ToBoolean(value);
                 settingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsAudioFeedback);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.AUDIO_FEEDBACK);
             if (value < 2)
             {
                 settings.General.AudioFeedback = (AudioFeedbackType)value;
@@ -696,59 +695,59 @@ namespace DeviceDataProvider
             }
 
             // Audio prompt settings.
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsHsVoicePromptRegstered);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.HEADSET_SUBSCRIBED_VOICEPROMPT);
             if (value < 2)
             {
                 settings.AudioPrompt.HeadsetSubscribedVoicePrompt = Convert.ToBoolean(value);
                 audioPromptSettingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsHsVoicePromptRegistering);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.REGISTERING_VOICE_PROMPT);
             if (value < 2)
             {
                 settings.AudioPrompt.RegisteringVoicePrompt = Convert.ToBoolean(value);
                 audioPromptSettingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsHsVoicePromptMuteDeactivated);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.MUTE_DEACTIVATED_VOICE_PROMPT);
             if (value < 2)
             {
                 settings.AudioPrompt.MuteDeactivatedVoicePrompt = Convert.ToBoolean(value);
                 audioPromptSettingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsVoicePromptCoverageWarning);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.COVERAGE_WARNING_VOICE_PROMPT);
             if (value < 2)
             {
                 settings.AudioPrompt.CoverageWarningVoicePrompt = Convert.ToBoolean(value);
                 audioPromptSettingsExist = true;
             }
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsHsVoicePromptLevel);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.AUDIO_PROMPT_LEVEL);
             if (value < 4)
             {
                 settings.AudioPrompt.AudioPromptLevel = (AudioPromptLevelType)(value);
                 audioPromptSettingsExist = true;
             }
 
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsIncomingCallPriority);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.PRIO_INC_CALL);
             if (value < 2)
             {
                 settings.General.IncomingCallPriority = (IncomingCallPriorityType)value;
                 settingsExist = true;
             }
 
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsWebAppSupportMode);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UNSUPPORTED_SP_MODE);
             if (value < 2)
             {
                 settings.General.WebAppSupport = Convert.ToBoolean(value);
                 settingsExist = true;
             }
 
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsMicCodecGainOffset);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.MIC_CODEC_GAIN_OFFSET);
             if (value < 5)
             {
                 settings.General.MicCodecGainOffset = (MicCodecGainOffsetType)(value);
                 settingsExist = true;
             }
 
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsHeadsetRadioLink);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.HEADSET_RADIO_LINK);
             if (value < 2)
             {
                 settings.General.HeadsetRadioLink = (HeadsetRadioLinkType)value;
@@ -759,13 +758,13 @@ namespace DeviceDataProvider
             {
                 int? languageId = null;
                 status = config.HsConfiguration_GetVoicePromptLanguage(ref languageId);
-                if (status == UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+                if (status == UsbCfgApiStatusType.SUCCESS)
                 {
                     settings.AudioPrompt.VoicePromptLanguage = languageId;
                     audioPromptSettingsExist = true;
                     logger.Debug("Success, voice prompt language found, identifier=\"{0}\"", languageId);
                 }
-                else if (status == UsbCfgApiStatusType.UsbCfgApiStatusNotSupported)
+                else if (status == UsbCfgApiStatusType.VP_LANGUAGE_NOT_SUPPORTED)
                 {
                     settings.AudioPrompt.VoicePromptLanguage = null;
                     logger.Debug("Voice prompt language not supported, status={0}", status);
@@ -780,14 +779,14 @@ namespace DeviceDataProvider
             // LED settings
             settings.LEDSettings = new LEDSettings();
             settings.LEDSettings.WiredHSLED = new WiredHSLED();
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsHsLedCall);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.CALL_LED_COLOR);
             if (value < 8)
             {
                 settings.LEDSettings.WiredHSLED.CallLED = (LedColorsType)value;
                 ledSettingsExist = true;
             }
 
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsHsLedMute);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.MUTE_LED_COLOR);
             if (value < 8)
             {
                 settings.LEDSettings.WiredHSLED.MuteLED = (LedColorsType)value;
@@ -795,7 +794,7 @@ namespace DeviceDataProvider
             }
 
             // Bluetooth
-            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.UsbCfgApiSettingsHsBluetoothMode);
+            value = config.HsConfiguration_GetSetting(UsbCfgApiSettingsType.BLUETOOTH);
             if (value < 2)
             {
                 settings.General.Bluetooth = Convert.ToBoolean(value);
@@ -864,44 +863,44 @@ namespace DeviceDataProvider
             if (settings.General == null)
                 return;
 
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsAudioDetect, settings.General.AutoMute);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsPowerMode, settings.General.PowerMode);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsTimeFormat, settings.General.BaseTimeFormat);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsAutoAnswer, settings.General.AutoAnswer);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsSecondaryDeregisterAtHookon, settings.General.SecondaryDeregisterAtHookon);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsLeftRightSelect, settings.General.PowerLevelsFP);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsActiveAudioDevice, settings.General.ActiveAudioDevice);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsAnnounceCallerId, settings.General.AnnounceNewConferenceMember);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsAudioFeedback, settings.General.AudioFeedback);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsIncomingCallPriority, settings.General.IncomingCallPriority);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsWebAppSupportMode, settings.General.WebAppSupport);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsHeadsetRadioLink, settings.General.HeadsetRadioLink);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsHsBluetoothMode, settings.General.Bluetooth);
+            SetSetting(serialKey, UsbCfgApiSettingsType.AUTO_MUTE, settings.General.AutoMute);
+            SetSetting(serialKey, UsbCfgApiSettingsType.POWER_MODE, settings.General.PowerMode);
+            SetSetting(serialKey, UsbCfgApiSettingsType.BASE_TIME_FORMAT, settings.General.BaseTimeFormat);
+            SetSetting(serialKey, UsbCfgApiSettingsType.AUTO_ANSWER, settings.General.AutoAnswer);
+            SetSetting(serialKey, UsbCfgApiSettingsType.DEREGISTER_AT_HOOK_ON, settings.General.SecondaryDeregisterAtHookon);
+            SetSetting(serialKey, UsbCfgApiSettingsType.POWER_LEVELS_FP, settings.General.PowerLevelsFP);
+            SetSetting(serialKey, UsbCfgApiSettingsType.ACTIVE_AUDIO_DEVICE, settings.General.ActiveAudioDevice);
+            SetSetting(serialKey, UsbCfgApiSettingsType.ANNOUNCE_NEW_CONF_MEMBER, settings.General.AnnounceNewConferenceMember);
+            SetSetting(serialKey, UsbCfgApiSettingsType.AUDIO_FEEDBACK, settings.General.AudioFeedback);
+            SetSetting(serialKey, UsbCfgApiSettingsType.PRIO_INC_CALL, settings.General.IncomingCallPriority);
+            SetSetting(serialKey, UsbCfgApiSettingsType.UNSUPPORTED_SP_MODE, settings.General.WebAppSupport);
+            SetSetting(serialKey, UsbCfgApiSettingsType.HEADSET_RADIO_LINK, settings.General.HeadsetRadioLink);
+            SetSetting(serialKey, UsbCfgApiSettingsType.BLUETOOTH, settings.General.Bluetooth);
         }
 
         private void setAudioSettings(string serialKey, DeviceSettings settings)
         {
             if (settings.General == null) return;
 
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsAncActiveStatus, settings.General.ANC);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsAncOnSettings, settings.General.AncOnSettings);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsFarendReductionLevel, settings.General.NoiseReduction);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsSilentModeUpdate, settings.General.SilentCharging);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsEqualizerMode, settings.General.Equalizer);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingRingtoneComputer, settings.General.RingToneBase);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsToneVolume, settings.General.ToneVolume);
+            SetSetting(serialKey, UsbCfgApiSettingsType.ANC, settings.General.ANC);
+            SetSetting(serialKey, UsbCfgApiSettingsType.ANC_ON_SETTINGS, settings.General.AncOnSettings);
+            SetSetting(serialKey, UsbCfgApiSettingsType.NOISE_REDUCTION, settings.General.NoiseReduction);
+            SetSetting(serialKey, UsbCfgApiSettingsType.SILENT_CHARGING, settings.General.SilentCharging);
+            SetSetting(serialKey, UsbCfgApiSettingsType.EQUALIZER, settings.General.Equalizer);
+            SetSetting(serialKey, UsbCfgApiSettingsType.RING_TONE_SPK, settings.General.RingToneBase);
+            SetSetting(serialKey, UsbCfgApiSettingsType.TONE_VOLUME, settings.General.ToneVolume);
 
             // Converts the 1-based API volume back to the device's 0-based value. If the property
             // is null, the subtraction gives null and the setting is skipped.
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsRingtoneVolumeComputer, settings.General.RingerVolumeBase - 1);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsSilentModeCfg, settings.General.SilentMode);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsMicCodecGainOffset, settings.General.MicCodecGainOffset);
+            SetSetting(serialKey, UsbCfgApiSettingsType.RINGER_VOLUME_SPK, settings.General.RingerVolumeBase - 1);
+            SetSetting(serialKey, UsbCfgApiSettingsType.SILENT_MODE, settings.General.SilentMode);
+            SetSetting(serialKey, UsbCfgApiSettingsType.MIC_CODEC_GAIN_OFFSET, settings.General.MicCodecGainOffset);
 
             // Ends the method early. Headset ring tone and volume are written only when
             // EHSSettings exists.
             if (settings.General.EHSSettings == null) return;
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsHsRingtone, settings.General.EHSSettings.RingToneHeadset);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsBaseRingVolume, settings.General.EHSSettings.RingerVolumeHeadset - 1);
+            SetSetting(serialKey, UsbCfgApiSettingsType.RING_TONE, settings.General.EHSSettings.RingToneHeadset);
+            SetSetting(serialKey, UsbCfgApiSettingsType.RINGER_VOLUME, settings.General.EHSSettings.RingerVolumeHeadset - 1);
         }
 
         private void setAudioPrompt(string serialKey, DeviceSettings settings)
@@ -909,11 +908,11 @@ namespace DeviceDataProvider
             if (settings.AudioPrompt == null)
                 return;
 
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsHsVoicePromptRegstered, settings.AudioPrompt.HeadsetSubscribedVoicePrompt);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsHsVoicePromptRegistering, settings.AudioPrompt.RegisteringVoicePrompt);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsHsVoicePromptMuteDeactivated, settings.AudioPrompt.MuteDeactivatedVoicePrompt);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsVoicePromptCoverageWarning, settings.AudioPrompt.CoverageWarningVoicePrompt);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsHsVoicePromptLevel, settings.AudioPrompt.AudioPromptLevel);
+            SetSetting(serialKey, UsbCfgApiSettingsType.HEADSET_SUBSCRIBED_VOICEPROMPT, settings.AudioPrompt.HeadsetSubscribedVoicePrompt);
+            SetSetting(serialKey, UsbCfgApiSettingsType.REGISTERING_VOICE_PROMPT, settings.AudioPrompt.RegisteringVoicePrompt);
+            SetSetting(serialKey, UsbCfgApiSettingsType.MUTE_DEACTIVATED_VOICE_PROMPT, settings.AudioPrompt.MuteDeactivatedVoicePrompt);
+            SetSetting(serialKey, UsbCfgApiSettingsType.COVERAGE_WARNING_VOICE_PROMPT, settings.AudioPrompt.CoverageWarningVoicePrompt);
+            SetSetting(serialKey, UsbCfgApiSettingsType.AUDIO_PROMPT_LEVEL, settings.AudioPrompt.AudioPromptLevel);
 
             // Voice prompt language
             if (settings.AudioPrompt.VoicePromptLanguage != null)
@@ -921,7 +920,7 @@ namespace DeviceDataProvider
                 var config = GetDeviceContext(serialKey).config;
 
                 var status = config.HsConfiguration_SetVoicePromptLanguage(settings.AudioPrompt.VoicePromptLanguage);
-                if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+                if (status != UsbCfgApiStatusType.SUCCESS)
                 {
                     var developerMessage = string.Format(Resources.NotPossibleToSetVoicePromptLanguage, settings.AudioPrompt.VoicePromptLanguage, status);
                     ThrowConfigException(status, developerMessage);
@@ -943,8 +942,8 @@ namespace DeviceDataProvider
             if (settings.LEDSettings == null)
                 return;
 
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsHsLedCall, settings.LEDSettings.WiredHSLED.CallLED);
-            SetSetting(serialKey, UsbCfgApiSettingsType.UsbCfgApiSettingsHsLedMute, settings.LEDSettings.WiredHSLED.MuteLED);
+            SetSetting(serialKey, UsbCfgApiSettingsType.CALL_LED_COLOR, settings.LEDSettings.WiredHSLED.CallLED);
+            SetSetting(serialKey, UsbCfgApiSettingsType.MUTE_LED_COLOR, settings.LEDSettings.WiredHSLED.MuteLED);
         }
 
         /// <summary>
@@ -958,7 +957,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_ClearRegistrations();
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsConfiguration_ClearRegistrationsOfDeviceWithSerialKeyFailedWith, serialKey, status);
                 ThrowConfigException(status, developerMessage);
@@ -977,7 +976,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_FactoryReset();
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsConfiguration_FactoryResetOfDeviceWithSerialKeyFailedWith, serialKey, status);
                 ThrowConfigException(status, developerMessage);
@@ -996,7 +995,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_RestartDevice();
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsConfiguration_RestartDeviceOfDeviceWithSerialKeyFailedWith, serialKey, status);
                 ThrowConfigException(status, developerMessage);
@@ -1171,28 +1170,28 @@ namespace DeviceDataProvider
                     {
                         // We are updating PP stage
                         if (callbackStatus.progressPP != null &&
-                            (callbackStatus.statusPP == FwuDeviceStatusType.QueriedDeviceInfo ||
-                            callbackStatus.statusPP == FwuDeviceStatusType.UpdatingFile))
+                            (callbackStatus.statusPP == FwuDeviceStatusType.DS_UPDATE_PENDING ||
+                            callbackStatus.statusPP == FwuDeviceStatusType.DS_UPDATE_IN_PROGRESS))
                         {
                             status = HsFirmwareUpdate.GetDeviceUpdateProgressAndStatus(callbackStatus.progressPP.Value);
                             percentValue = callbackStatus.percentagePP.Value;
                             deviceNr = 1;
                         }
-                        else if (callbackStatus.statusPP != null && callbackStatus.statusPP != FwuDeviceStatusType.UpdateCompleted)
+                        else if (callbackStatus.statusPP != null && callbackStatus.statusPP != FwuDeviceStatusType.DS_UP_TO_DATE)
                         {
                             status = HsFirmwareUpdate.GetDeviceUpdateProgressAndStatus(callbackStatus.statusPP.Value);
                             deviceNr = 1;
                         }
-                        else if (callbackStatus.statusFP != null && callbackStatus.statusFP != FwuDeviceStatusType.UpdatingFile
-                                && callbackStatus.progressFP == FwuDeviceProgressType.UpdatingFile && callbackStatus.percentageFP < 100)
+                        else if (callbackStatus.statusFP != null && callbackStatus.statusFP != FwuDeviceStatusType.DS_UPDATE_IN_PROGRESS
+                                && callbackStatus.progressFP == FwuDeviceProgressType.PS_WRITING && callbackStatus.percentageFP < 100)
                         {
                             // Something is wrong. Last message was from Target-Firmware
-                            status = FwuDeviceUpdateProgressAndStatus.ErrorOperationFailed;
+                            status = FwuDeviceUpdateProgressAndStatus.VerificationError;
                             deviceNr = 1;
                         }
                         else if (callbackStatus.progressFP != null
-                            && (callbackStatus.statusFP == FwuDeviceStatusType.QueriedDeviceInfo
-                            || callbackStatus.statusFP == FwuDeviceStatusType.UpdatingFile))
+                            && (callbackStatus.statusFP == FwuDeviceStatusType.DS_UPDATE_PENDING
+                            || callbackStatus.statusFP == FwuDeviceStatusType.DS_UPDATE_IN_PROGRESS))
                         {
                             // update still ongoing
                             status = HsFirmwareUpdate.GetDeviceUpdateProgressAndStatus(callbackStatus.progressFP.Value);
@@ -1206,17 +1205,17 @@ namespace DeviceDataProvider
                     else
                     {
                         if (callbackStatus.progressFP != null
-                            && (callbackStatus.statusFP == FwuDeviceStatusType.QueriedDeviceInfo
-                            || callbackStatus.statusFP == FwuDeviceStatusType.UpdatingFile))
+                            && (callbackStatus.statusFP == FwuDeviceStatusType.DS_UPDATE_PENDING
+                            || callbackStatus.statusFP == FwuDeviceStatusType.DS_UPDATE_IN_PROGRESS))
                         {
                             status = HsFirmwareUpdate.GetDeviceUpdateProgressAndStatus(callbackStatus.progressFP.Value);
                             percentValue = callbackStatus.percentageFP.Value;
                         }
-                        else if (callbackStatus.statusFP != null && callbackStatus.statusFP != FwuDeviceStatusType.UpdatingFile
-                                && callbackStatus.progressFP == FwuDeviceProgressType.UpdatingFile && callbackStatus.percentageFP < 100)
+                        else if (callbackStatus.statusFP != null && callbackStatus.statusFP != FwuDeviceStatusType.DS_UPDATE_IN_PROGRESS
+                                && callbackStatus.progressFP == FwuDeviceProgressType.PS_WRITING && callbackStatus.percentageFP < 100)
                         {
                             // Something is wrong. Last message was from Target-Firmware
-                            status = FwuDeviceUpdateProgressAndStatus.ErrorOperationFailed;
+                            status = FwuDeviceUpdateProgressAndStatus.VerificationError;
                         }
                         else if (callbackStatus.statusFP != null)
                         {
@@ -1229,34 +1228,34 @@ namespace DeviceDataProvider
                     // With no callback status the update is treated as a lost connection. The
                     // default branch below then stops the update and throws.
                     Debug.WriteLine("firmwareUpdateStatusInfo == null, meaning firmware update has not been started yet");
-                    status = FwuDeviceUpdateProgressAndStatus.ErrorConnectionLost;
+                    status = FwuDeviceUpdateProgressAndStatus.TimeoutError;
                 }
 
                 logger.Trace(string.Format("status={0}, percentValue={1}, deviceNr={2}", status, percentValue, deviceNr));
                 switch (status)
                 {
-                    case FwuDeviceUpdateProgressAndStatus.StatusChecking:
+                    case FwuDeviceUpdateProgressAndStatus.Unexpected:
                         // Checking has completed.
                         result.state = FirmwareUpdateState.Unknown;
                         result.percent = 0;
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.StatusCheckSuccess:
+                    case FwuDeviceUpdateProgressAndStatus.UpdatePending:
                         result.state = FirmwareUpdateState.UpdatePending;
                         result.percent = 3;
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.StatusPreparing:
+                    case FwuDeviceUpdateProgressAndStatus.Checking:
                         result.state = FirmwareUpdateState.Checking;
                         result.percent = ClampPercentage(percentValue, 4, 11);
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.StatusDeleting:
+                    case FwuDeviceUpdateProgressAndStatus.Erasing:
                         result.state = FirmwareUpdateState.Erasing;
                         result.percent = ClampPercentage(percentValue, 12, 25);
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.StatusDownloading:
+                    case FwuDeviceUpdateProgressAndStatus.Writing:
                         result.state = FirmwareUpdateState.Writing;
                         result.percent = ClampPercentage(percentValue, 26, 75);
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.StatusProcessing:
+                    case FwuDeviceUpdateProgressAndStatus.Verifying:
                         // firmwareFileInfo is dereferenced here without a null check. It is set
                         // only after AddPath succeeds in StartFirmwareUpdate and is cleared on
                         // stop, so reaching this case with a null value throws.
@@ -1271,11 +1270,11 @@ namespace DeviceDataProvider
                             result.percent = ClampPercentage(percentValue, 76, 97);
                         }
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.StatusComplete:
+                    case FwuDeviceUpdateProgressAndStatus.Restarting:
                         result.state = FirmwareUpdateState.DeviceRestarting;
                         result.percent = 98;
                         break;
-                    case FwuDeviceUpdateProgressAndStatus.StatusNotApplicable:
+                    case FwuDeviceUpdateProgressAndStatus.UpToDate:
                         result.state = FirmwareUpdateState.UpToDate;
                         result.percent = 100;
                         break;
@@ -1333,21 +1332,21 @@ namespace DeviceDataProvider
         {
             switch (errorStatus)
             {
-                case FwuDeviceUpdateProgressAndStatus.ErrorNoFilesFound:
+                case FwuDeviceUpdateProgressAndStatus.NoFilesFound:
                     return Resources.FirmwareUpdateProgressErrorNoFilesFound;
-                case FwuDeviceUpdateProgressAndStatus.ErrorNoFilesMatching:
+                case FwuDeviceUpdateProgressAndStatus.NoFilesMatching:
                     return Resources.FirmwareUpdateProgressErrorNoFilesMatching;
-                case FwuDeviceUpdateProgressAndStatus.ErrorQueryFailed:
+                case FwuDeviceUpdateProgressAndStatus.NoResponse:
                     return Resources.FirmwareUpdateProgressErrorNoResponse;
-                case FwuDeviceUpdateProgressAndStatus.ErrorNoCapability:
+                case FwuDeviceUpdateProgressAndStatus.NoCapability:
                     return Resources.FirmwareUpdateProgressErrorNoCapability;
-                case FwuDeviceUpdateProgressAndStatus.ErrorRemoteBusy:
+                case FwuDeviceUpdateProgressAndStatus.Blocked:
                     return Resources.FirmwareUpdateProgressErrorBlocked;
-                case FwuDeviceUpdateProgressAndStatus.ErrorConfig:
+                case FwuDeviceUpdateProgressAndStatus.ConfigurationError:
                     return Resources.FirmwareUpdateProgressErrorConfigurationError;
-                case FwuDeviceUpdateProgressAndStatus.ErrorOperationFailed:
+                case FwuDeviceUpdateProgressAndStatus.VerificationError:
                     return Resources.FirmwareUpdateProgressErrorVerificationError;
-                case FwuDeviceUpdateProgressAndStatus.ErrorConnectionLost:
+                case FwuDeviceUpdateProgressAndStatus.TimeoutError:
                     return Resources.FirmwareUpdateProgressErrorTimeout;
                 default:
                     return Resources.FirmwareUpdateProgressErrorUndefined;
@@ -1358,7 +1357,8 @@ namespace DeviceDataProvider
         {
             // Maps a 0..100 progress value linearly into [minimumThreshold, maximumThreshold]
             // using integer division. Example: 50 into 26..75 gives 26 + (50*49)/100 = 26 + 24 =
-            // 50. A negative input such as the -200 default gives a value below the minimum.
+            // 50. Inputs outside 0..100, such as the -200 default, are held to that range first.
+            percentageValue = Math.Max(0, Math.Min(100, percentageValue));
             return minimumThreshold + ((percentageValue * (maximumThreshold - minimumThreshold)) / 100);
         }
 
@@ -1422,7 +1422,7 @@ namespace DeviceDataProvider
                 // The output is always the same file, temp.fwu, in the temp folder. Concurrent
                 // calls overwrite each other, and the copy made for StartFirmwareUpdate stays in
                 // place for the library to read.
-                path = System.IO.Path.Combine(Environment.GetEnvironmentVariable("temp"), "temp.fwu");
+                path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "temp.fwu");
                 using (var dstFile = new System.IO.FileStream(path, System.IO.FileMode.Create, System.IO.FileAccess.Write))
                 {
                     // Everything after the first 12360 bytes is copied as is. A source shorter
@@ -1455,7 +1455,7 @@ namespace DeviceDataProvider
 
                 // An empty result gives an empty key, since MakeSerialKey keeps strings of 4
                 // characters or fewer whole.
-                HsMediaStatus.GetSerialFromFriendlyName(friendlyName, deviceType, serialNumber, (uint)bufferSize);
+                HsMediaStatus.GetSerialFromFriendlyName(friendlyName, (EDataFlow)deviceType, serialNumber, (uint)bufferSize);
 
                 serialKey = MakeSerialKey(serialNumber.ToString());
             }
@@ -1475,7 +1475,7 @@ namespace DeviceDataProvider
             int bufferSize = 127;
             StringBuilder friendlyName = new StringBuilder(bufferSize);
 
-            HsMediaStatus.GetDefaultAudioDevice(deviceType, friendlyName, (uint)bufferSize);
+            HsMediaStatus.GetDefaultAudioDevice((EDataFlow)deviceType, friendlyName, (uint)bufferSize);
 
             string result = friendlyName.ToString();
             logger.Trace("Leaving the function, returning friendly name: {0}", result);
@@ -1507,9 +1507,9 @@ namespace DeviceDataProvider
 
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_GetRegistrationsList(out registrationsList);
 
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
-                var developerMessage = string.Format(Resources.HsConfiguration_GetRegistrationsListFailedWith, status);
+                var developerMessage = string.Format(Resources.HsConfiguration_GetRegistrationsListFailedWith, serialKey, status);
                 ThrowConfigException(status, developerMessage);
             }
 
@@ -1553,7 +1553,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCcApiStatusType status = GetDeviceContext(serialKey).callControl.RingOn(callId);
-            if (status != UsbCcApiStatusType.UsbCcApiStatusSuccess)
+            if (status != UsbCcApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsCallControl_RingOnForDeviceKeyFailedWith, serialKey, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1573,7 +1573,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCcApiStatusType status = GetDeviceContext(serialKey).callControl.RingOff(callId);
-            if (status != UsbCcApiStatusType.UsbCcApiStatusSuccess)
+            if (status != UsbCcApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsCallControl_RingOffForDeviceKeyFailedWith, serialKey, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1593,7 +1593,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCcApiStatusType status = GetDeviceContext(serialKey).callControl.HookOn(callId);
-            if (status != UsbCcApiStatusType.UsbCcApiStatusSuccess)
+            if (status != UsbCcApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsCallControl_HookOnForDeviceKeyFailedWith, serialKey, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1613,7 +1613,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCcApiStatusType status = GetDeviceContext(serialKey).callControl.HookOff(callId);
-            if (status != UsbCcApiStatusType.UsbCcApiStatusSuccess)
+            if (status != UsbCcApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsCallControl_HookOffForDeviceKeyFailedWith, serialKey, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1633,7 +1633,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCcApiStatusType status = GetDeviceContext(serialKey).callControl.MuteOn(callId);
-            if (status != UsbCcApiStatusType.UsbCcApiStatusSuccess)
+            if (status != UsbCcApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsCallControl_MuteOnForDeviceKeyFailedWith, serialKey, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1653,7 +1653,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCcApiStatusType status = GetDeviceContext(serialKey).callControl.MuteOff(callId);
-            if (status != UsbCcApiStatusType.UsbCcApiStatusSuccess)
+            if (status != UsbCcApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsCallControl_MuteOffForDeviceKeyFailedWith, serialKey, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1673,7 +1673,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCcApiStatusType status = GetDeviceContext(serialKey).callControl.Hold(callId);
-            if (status != UsbCcApiStatusType.UsbCcApiStatusSuccess)
+            if (status != UsbCcApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsCallControl_HoldForDeviceKeyFailedWith, serialKey, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1693,7 +1693,7 @@ namespace DeviceDataProvider
             ContinueOnlyIfFWUNotEnabled(serialKey);
 
             UsbCcApiStatusType status = GetDeviceContext(serialKey).callControl.Retrieve(callId);
-            if (status != UsbCcApiStatusType.UsbCcApiStatusSuccess)
+            if (status != UsbCcApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsCallControl_RetrieveForDeviceKeyFailedWith, serialKey, status);
                 ThrowCallControlException(status, developerMessage);
@@ -1703,13 +1703,12 @@ namespace DeviceDataProvider
 
         /// <summary>
         /// True only when this serial is the device selected for firmware update and the callback
-        /// handler reports the update as enabled. The serial number here is compared with the key
-        /// passed in.
+        /// handler reports the update as enabled.
         /// </summary>
         private bool IsFWUEnabled(string serialKey)
         {
             return _HsFirmwareUpdate.SelectedFwuDevice != null &&
-                   ((UsbHid.HidDevice)_HsFirmwareUpdate.SelectedFwuDevice).serialNumber == serialKey &&
+                   MakeSerialKey(((UsbHid.HidDevice)_HsFirmwareUpdate.SelectedFwuDevice).serialNumber) == serialKey &&
                    _callbackHandler.IsFwuEnabled();
         }
 
@@ -1733,13 +1732,13 @@ namespace DeviceDataProvider
             {
                 // A command the device requests is passed on as a headset event. Accepted and
                 // rejected replies carry the original command.
-                case UsbCcApiCallBackType.UsbCcApiCfgMsgRequestCallControlCmd:
+                case UsbCcApiCallBackType.MMI_REQUEST_FROM_HS:
                     args = new CallControlMessageArgs(MakeSerialKey(serial), (HeadsetEventType)HsEvt, callId);
                     break;
-                case UsbCcApiCallBackType.UsbCcApiCfgMsgRequestCallControlCmdAccepted:
+                case UsbCcApiCallBackType.CMD_RESPONSE:
                     args = new CallControlMessageArgs(MakeSerialKey(serial), HeadsetEventType.CommandAccepted, callId, (HeadsetCommandType)HsEvt);
                     break;
-                case UsbCcApiCallBackType.UsbCcApiCfgMsgRequestCallControlCmdRejected:
+                case UsbCcApiCallBackType.CMD_REJECT:
                     args = new CallControlMessageArgs(MakeSerialKey(serial), HeadsetEventType.CommandRejected, callId, (HeadsetCommandType)HsEvt);
                     break;
             }
@@ -1772,22 +1771,22 @@ namespace DeviceDataProvider
             ConfigMessageArgs args = null;
             switch (cfgMsgCode)
             {
-                case UsbCfgApiStatusType.UsbCfgApiStatusMsgHsConnectionState:
+                case UsbCfgApiStatusType.DEVICEINFO_UPDATED:
                     args = new ConfigMessageArgs(MakeSerialKey(serial), ConfigMessageType.WirelessHeadsetStatus);
                     break;
-                case UsbCfgApiStatusType.UsbCfgApiStatusMsgHsSrState:
+                case UsbCfgApiStatusType.SMART_RELEASE_STATUS_CHANGED:
                     args = new ConfigMessageArgs(MakeSerialKey(serial), ConfigMessageType.SmartReleaseStatus);
                     break;
-                case UsbCfgApiStatusType.UsbCfgApiStatusMsgHsRegistrationListChanged:
+                case UsbCfgApiStatusType.REGISTRATIONS_CHANGED:
                     args = new ConfigMessageArgs(MakeSerialKey(serial), ConfigMessageType.RegistrationsStatus);
                     break;
-                case UsbCfgApiStatusType.UsbCfgApiStatusMsgHsSyncTimeDateInd:
+                case UsbCfgApiStatusType.SYNC_TIME_DATE_REQUEST:
                     args = new ConfigMessageArgs(MakeSerialKey(serial), ConfigMessageType.SyncTimeDateRequest);
                     break;
-                case UsbCfgApiStatusType.UsbCfgApiStatusMsgHsSettingChangedInd:
+                case UsbCfgApiStatusType.CONFIG_SETTING_CHANGED:
                     args = new ConfigMessageArgs(MakeSerialKey(serial), ConfigMessageType.ConfigSettingChanged);
                     break;
-                case UsbCfgApiStatusType.UsbCfgApiStatusMsgHsBatteryStatusInd:
+                case UsbCfgApiStatusType.BATTERY_CHARGE_STATUS_CHANGED:
                     args = new ConfigMessageArgs(MakeSerialKey(serial), ConfigMessageType.BatteryChargeStatusUpdated);
                     break;
             }
@@ -1830,7 +1829,7 @@ namespace DeviceDataProvider
 
             // The device must be selected before any other call into the configuration library.
             UsbCfgApiStatusType status = deviceContext.config.HsSelectDevice(deviceInfo);
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 string errorMsg = string.Format("config.HsSelectDevice(\"{0}\") failed with {1}.", deviceInfo.SerialNumber, status);
                 logger.Error(errorMsg);
@@ -1842,7 +1841,7 @@ namespace DeviceDataProvider
             deviceContext.callControl = new HsCallControl();
             deviceContext.callControl.HsEvent += OnHeadsetCcEvent;
             status = deviceContext.callControl.HsSelectDevice(deviceInfo);
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 string errorMsg = string.Format("callControl.HsSelectDevice(\"{0}\") failed with {1}.", deviceInfo.SerialNumber, status);
                 logger.Error(errorMsg);
@@ -1853,7 +1852,7 @@ namespace DeviceDataProvider
             deviceContext.updateStatus.HsEvent += OnHeadsetStatusEvent;
 
             status = deviceContext.updateStatus.HsSelectDevice(deviceInfo);
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 string errorMsg = string.Format("updateStatus.HsSelectDevice(\"{0}\") failed with {1}.", deviceInfo.SerialNumber, status);
                 logger.Error(errorMsg);
@@ -1862,7 +1861,7 @@ namespace DeviceDataProvider
 
             deviceContext.targetTrace = new HsTargetTrace();
             status = deviceContext.targetTrace.HsSelectDevice(deviceInfo);
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 string errorMsg = string.Format("targetTrace.HsSelectDevice(\"{0}\") failed with {1}.", deviceInfo.SerialNumber, status);
                 logger.Error(errorMsg);
@@ -1871,7 +1870,7 @@ namespace DeviceDataProvider
 
             // A device that rejects ping gets no ping timer. Later code checks pingTimer for null
             // for this reason.
-            if (deviceContext.callControl.Ping() == UsbCcApiStatusType.UsbCcApiStatusDeviceRspCmdOperationFailed)
+            if (deviceContext.callControl.Ping() == UsbCcApiStatusType.COMMAND_UNSUCCESSFULL)
             {
                 return;
             }
@@ -1898,7 +1897,7 @@ namespace DeviceDataProvider
             if (((HsCommunication)deviceContext.config).SelectedDevice.DevType == "7451")
             {
                 status = deviceContext.config.HsConfiguration_SetTimeDate();
-                if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+                if (status != UsbCfgApiStatusType.SUCCESS)
                 {
                     string msg = $"HsConfiguration_SetTimeDate() of device with serial key {serialKey} failed with {status}.";
                     logger.Warn(msg);
@@ -1906,7 +1905,7 @@ namespace DeviceDataProvider
             }
 
             status = deviceContext.config.HsConfiguration_SetToolInfo();
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 string msg = $"HsConfiguration_SetToolInfo() of device with serial key {serialKey} failed with {status}.";
                 logger.Warn(msg);
@@ -2019,7 +2018,7 @@ namespace DeviceDataProvider
                 deviceInfo.SerialNumber = serialNumberBuffer;
                 UsbCfgApiStatusType status = this._HsFirmwareUpdate.HsSelectDevice(deviceInfo);
 
-                if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+                if (status != UsbCfgApiStatusType.SUCCESS)
                 {
                     ThrowConfigException(status, string.Format(Resources.SelectFWUDeviceFailedWith, serialNumberBuffer, status));
                 }
@@ -2044,7 +2043,7 @@ namespace DeviceDataProvider
                 deviceInfo.SerialNumber = GetDeviceContext(serialKey).serialNumber;
                 UsbCfgApiStatusType status = _HsFirmwareUpdate.HsSelectDevice(deviceInfo);
 
-                if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+                if (status != UsbCfgApiStatusType.SUCCESS)
                 {
                     ThrowConfigException(status, string.Format(Resources.RefreshFWUDeviceFailedWith, serialKey, status));
                 }
@@ -2054,9 +2053,9 @@ namespace DeviceDataProvider
         private void GetConfigFromDevice(string serialKey)
         {
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_GetConfigFromDevice();
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
-                var developerMessage = string.Format(Resources.HsConfiguration_GetConfigFromDeviceFailedWith, status);
+                var developerMessage = string.Format(Resources.HsConfiguration_GetConfigFromDeviceFailedWith, serialKey, status);
                 ThrowConfigException(status, developerMessage);
             }
         }
@@ -2064,7 +2063,7 @@ namespace DeviceDataProvider
         private void GetEhsInfo(string serialKey)
         {
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_GetEhsInfo();
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsConfiguration_GetEhsInfoFailedWith, status);
                 ThrowConfigException(status, developerMessage);
@@ -2074,7 +2073,7 @@ namespace DeviceDataProvider
         private void GetLanguageIdsFromDevice(string serialKey)
         {
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_GetLanguageIdsFromDevice();
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsConfiguration_GetLanguageIdsFromDeviceFailedWith, status);
                 ThrowConfigException(status, developerMessage);
@@ -2091,7 +2090,7 @@ namespace DeviceDataProvider
             int value = Convert.ToInt32(settingValue);
 
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_SetSetting(settingId, value);
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsConfiguration_SetSettingFailedWith, settingId, status);
                 ThrowConfigException(status, developerMessage, settingId, value);
@@ -2101,7 +2100,7 @@ namespace DeviceDataProvider
         private void SendConfigToDevice(string serialKey)
         {
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_SendConfigToDevice();
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
                 var developerMessage = string.Format(Resources.HsConfiguration_SendConfigToDeviceFailedWith, status);
                 ThrowConfigException(status, developerMessage);
@@ -2127,15 +2126,15 @@ namespace DeviceDataProvider
             GetDeviceContext(serialKey).config.setPhoneName = settings.General.EHSSettings.PhoneName;
 
             UsbCfgApiStatusType status = GetDeviceContext(serialKey).config.HsConfiguration_SendSetEhsConfigInd(settings.General.EHSSettings.PhoneName);
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
-                var developerMessage = string.Format(Resources.HsConfiguration_SendSetEhsConfigIndFailedWith, status);
+                var developerMessage = string.Format(Resources.HsConfiguration_SendSetEhsConfigIndFailedWith, serialKey, status);
                 ThrowConfigException(status, developerMessage);
             }
             status = GetDeviceContext(serialKey).config.HsConfiguration_SendSetEhsAudioConfigInd(settings.General.EHSSettings.PhoneName);
-            if (status != UsbCfgApiStatusType.UsbCfgApiStatusSuccess)
+            if (status != UsbCfgApiStatusType.SUCCESS)
             {
-                var developerMessage = string.Format(Resources.HsConfiguration_SendSetEhsAudioConfigIndFailedWith, status);
+                var developerMessage = string.Format(Resources.HsConfiguration_SendSetEhsAudioConfigIndFailedWith, serialKey, status);
                 ThrowConfigException(status, developerMessage);
             }
 
@@ -2144,7 +2143,7 @@ namespace DeviceDataProvider
             var sliderPos = new HeadsetApi.EhsSetting().getSliderPositionFromName(settings.General.EHSSettings.PhoneName);
             if (sliderPos == string.Empty)
             {
-                status = UsbCfgApiStatusType.UsbCfgApiEhsSliderPositionNotFoundInXml;
+                status = UsbCfgApiStatusType.SLIDER_POSITION_NOT_FOUND;
                 var developerMessage = string.Format(Resources.SliderPositionNotFoundInXmlFile, settings.General.EHSSettings.PhoneName, status);
                 ThrowConfigException(status, developerMessage);
                 return;
@@ -2157,10 +2156,10 @@ namespace DeviceDataProvider
         {
             switch (confSrHsValue)
             {
-                    case ConfSrHsType.MonoHs:
+                    case ConfSrHsType.MONO:
                         return SmartReleaseHeadsetType.Mono;
 
-                    case ConfSrHsType.StereoHs:
+                    case ConfSrHsType.STEREO:
                         return SmartReleaseHeadsetType.Stereo;
 
                     default:
@@ -2176,19 +2175,19 @@ namespace DeviceDataProvider
 
             switch (confBatteryStatusType)
             {
-                case ConfBatteryStatusType.BatteryLevelCritical:
+                case ConfBatteryStatusType.CRITICAL:
                     return BatteryLevel.Critical;
-                case ConfBatteryStatusType.BatteryLevelLow:
+                case ConfBatteryStatusType.LOW:
                     return BatteryLevel.Low;
-                case ConfBatteryStatusType.BatteryLevel20:
+                case ConfBatteryStatusType.TWENTY:
                     return BatteryLevel.Twenty;
-                case ConfBatteryStatusType.BatteryLevel40:
+                case ConfBatteryStatusType.FORTY:
                     return BatteryLevel.Forty;
-                case ConfBatteryStatusType.BatteryLevel60:
+                case ConfBatteryStatusType.SIXTY:
                     return BatteryLevel.Sixty;
-                case ConfBatteryStatusType.BatteryLevel80:
+                case ConfBatteryStatusType.EIGHTY:
                     return BatteryLevel.Eighty;
-                case ConfBatteryStatusType.BatteryLevelFull:
+                case ConfBatteryStatusType.FULL:
                     return BatteryLevel.Full;
                 default:
                     return null;
@@ -2253,17 +2252,17 @@ namespace DeviceDataProvider
             {
                 // Success returns without throwing, although the callers here only call this
                 // method on failure.
-                case UsbCcApiStatusType.UsbCcApiStatusSuccess:
+                case UsbCcApiStatusType.SUCCESS:
                     return;
-                case UsbCcApiStatusType.UsbCcApiStatusInvalidArgument:
-                case UsbCcApiStatusType.UsbCcApiStatusInvalidAction:
-                case UsbCcApiStatusType.UsbCcApiStatusInvalidCallId:
-                case UsbCcApiStatusType.UsbCcApiStatusInvalidCallState:
-                case UsbCcApiStatusType.UsbCcApiStatusOutOfMemory:
-                case UsbCcApiStatusType.UsbCcApiStatusInvalidDeviceState:
-                case UsbCcApiStatusType.UsbCcApiStatusMessageChannelCongested:
+                case UsbCcApiStatusType.NULL_POINTER_RECEIVED:
+                case UsbCcApiStatusType.COMMAND_NOT_SUPPORTED:
+                case UsbCcApiStatusType.INVALID_CALL_ID:
+                case UsbCcApiStatusType.INVALID_CALL_STATE:
+                case UsbCcApiStatusType.OUT_OF_MEMORY:
+                case UsbCcApiStatusType.INVALID_DEVICE_STATE:
+                case UsbCcApiStatusType.MESSAGE_CHANNEL_CONGESTED:
                     throw new DeviceDataProviderException(Resources.CallControlErrorEncountered, developerMessage, ErrorType.ERROR_CALL_CONTROL);
-                case UsbCcApiStatusType.UsbCcApiStatusDeviceRspCmdOperationFailed:
+                case UsbCcApiStatusType.COMMAND_UNSUCCESSFULL:
                     throw new DeviceDataProviderException(Resources.DeviceCommandWasNotExecutedSuccessfully, developerMessage, ErrorType.ERROR_COMMAND_UNSUCCESSFUL);
                 default:
                     throw new DeviceDataProviderException(Resources.UnknownCallControlErrorEncountered, developerMessage, ErrorType.ERROR_UNKNOWN);
@@ -2276,32 +2275,32 @@ namespace DeviceDataProvider
         /// <exception cref="DeviceDataProviderException"></exception>
         /// <param name="statusCode">The status code.</param>
         /// <param name="developerMessage">The developer message.</param>
-        private void ThrowConfigException(UsbCfgApiStatusType statusCode, string developerMessage = null, UsbCfgApiSettingsType settingId = UsbCfgApiSettingsType.UsbCfgApiSettingInvalid, int settingValue = -1)
+        private void ThrowConfigException(UsbCfgApiStatusType statusCode, string developerMessage = null, UsbCfgApiSettingsType settingId = UsbCfgApiSettingsType.API_NO_SETTINGS, int settingValue = -1)
         {
             logger.Warn("developerMessage={0}, statusCode={1}, settingId={2}, settingValue={3}", developerMessage, statusCode, settingId, settingValue);
             switch (statusCode)
             {
                 // Success returns without throwing, so a caller may pass any status.
-                case UsbCfgApiStatusType.UsbCfgApiStatusSuccess:
+                case UsbCfgApiStatusType.SUCCESS:
                     return;
 
-                case UsbCfgApiStatusType.UsbCfgApiStatusInvalidSerialNumber:
-                case UsbCfgApiStatusType.UsbCfgApiStatusDeviceNotFound:
+                case UsbCfgApiStatusType.CANNOT_FIND_DEVICE:
+                case UsbCfgApiStatusType.NO_COMPATIBLE_DEVICES:
                     throw new DeviceDataProviderException(Resources.DeviceNotFound, developerMessage, ErrorType.ERROR_DEVICE_NOT_FOUND);
 
-                case UsbCfgApiStatusType.UsbCfgApiStatusDeviceRspCmdOperationFailed:
+                case UsbCfgApiStatusType.COMMAND_UNSUCCESSFULL:
                     throw new DeviceDataProviderException(Resources.DeviceCommandWasNotExecutedSuccessfully, developerMessage, ErrorType.ERROR_COMMAND_UNSUCCESSFUL);
                 
-                case UsbCfgApiStatusType.UsbCfgApiStatusNoResponse:
+                case UsbCfgApiStatusType.TIMEOUT:
                     throw new DeviceDataProviderException(Resources.NoResponseFromDevice, developerMessage, ErrorType.ERROR_DEVICE_NOT_RESPONDING);
 
-                case UsbCfgApiStatusType.UsbCfgApiStatusInvalidApiVersion:
+                case UsbCfgApiStatusType.API_MISMATCH:
                     throw new DeviceDataProviderException(Resources.ApiCheckFailedPleaseUpdateFirmwareOnDevice, developerMessage, ErrorType.ERROR_CONFIG_API_MISMATCH);
                 
-                case UsbCfgApiStatusType.UsbCfgApiStatusInvalidSettingValue:
+                case UsbCfgApiStatusType.INVALID_VALUE:
                     // Without a setting ID, an invalid value cannot be reported per setting, so it
                     // falls back to an unknown error.
-                    if(settingId != UsbCfgApiSettingsType.UsbCfgApiSettingInvalid)
+                    if(settingId != UsbCfgApiSettingsType.API_NO_SETTINGS)
                     {
                         throw new DeviceDataProviderException(string.Format(Resources.InvalidValueForDeviceSetting, settingValue, settingId), developerMessage, ErrorType.ERROR_INVALID_SETTING_VALUE, settingValue, settingId);
                     }
@@ -2309,8 +2308,8 @@ namespace DeviceDataProvider
                     {
                         throw new DeviceDataProviderException(Resources.UnknownConfigurationErrorEncountered, developerMessage, ErrorType.ERROR_UNKNOWN);
                     }
-                case UsbCfgApiStatusType.UsbCfgApiStatusInvalidSettingItem:    
-                    if(settingId != UsbCfgApiSettingsType.UsbCfgApiSettingInvalid)
+                case UsbCfgApiStatusType.INVALID_PARAMETER:    
+                    if(settingId != UsbCfgApiSettingsType.API_NO_SETTINGS)
                     {
                         throw new DeviceDataProviderException(string.Format(Resources.UnknownDeviceSetting, settingId), developerMessage, ErrorType.ERROR_INVALID_SETTING, settingId);
                     }
@@ -2319,25 +2318,25 @@ namespace DeviceDataProvider
                         throw new DeviceDataProviderException(Resources.UnknownConfigurationErrorEncountered, developerMessage, ErrorType.ERROR_UNKNOWN);
                     }
 
-                case UsbCfgApiStatusType.UsbCfgApiEhsPhoneModelInvalid:
+                case UsbCfgApiStatusType.INVALID_PHONEMODEL:
                     throw new DeviceDataProviderException(Resources.NotPossibleToGetPhoneModelFromDevice, developerMessage, ErrorType.ERROR_EHS_PHONEMODEL_NOT_FOUND);
 
-                case UsbCfgApiStatusType.UsbCfgApiEhsXmlFileOperationFailed:
+                case UsbCfgApiStatusType.EHS_SETTINGS_NOT_FOUND:
                     throw new DeviceDataProviderException(Resources.NotPossibleToSetEHSConfigurationToDevice, developerMessage, ErrorType.ERROR_EHS_SETTINGS_NOT_SET);
 
-                case UsbCfgApiStatusType.UsbCfgApiEhsPhoneNameInvalid:
+                case UsbCfgApiStatusType.PHONENAME_NOT_FOUND:
                     throw new DeviceDataProviderException(Resources.NotPossibleToGetPhoneNameFromConfiguration, developerMessage, ErrorType.ERROR_EHS_PHONENAME_NOT_FOUND);
 
-                case UsbCfgApiStatusType.UsbCfgApiEhsSliderPositionNotFoundInXml:
+                case UsbCfgApiStatusType.SLIDER_POSITION_NOT_FOUND:
                     throw new DeviceDataProviderException(Resources.NotPossibleToGetSliderPositionFromConfiguration, developerMessage, ErrorType.ERROR_EHS_SLIDER_POSITION_NOT_FOUND);
 
-                case UsbCfgApiStatusType.UsbCfgApiVoicePromptLanguageMapInvalid:
+                case UsbCfgApiStatusType.VP_LANGUAGE_MAP_INVALID:
                     throw new DeviceDataProviderException(Resources.NotPossibleToGetVoicePromptLanguagesFromDevice, developerMessage, ErrorType.ERROR_VP_LANGUAGE_MAP_INVALID);
 
-                case UsbCfgApiStatusType.UsbCfgApiVoicePromptLcidInvalid:
+                case UsbCfgApiStatusType.VP_LCID_NOT_FOUND:
                     throw new DeviceDataProviderException(Resources.NotPossibleToSetVoicePromptLanguageIdentifier, developerMessage, ErrorType.ERROR_VP_LCID_NOT_FOUND);
 
-                case UsbCfgApiStatusType.UsbCfgApiVoicePromptLanguageMapEmpty:
+                case UsbCfgApiStatusType.VP_LANGUAGE_NOT_FOUND:
                     throw new DeviceDataProviderException(Resources.NotPossibleToGetVoicePromptLanguageName, developerMessage, ErrorType.ERROR_VP_LANGUAGE_NOT_FOUND);
 
                 default:

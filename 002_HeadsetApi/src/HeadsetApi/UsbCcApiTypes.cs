@@ -29,7 +29,12 @@ namespace HeadsetApi
         COMMAND_UNSUCCESSFULL,
         CANNOT_FIND_DEVICE,
 
-        MAX
+        MAX,
+        INVALID_CALL_ID,
+        INVALID_CALL_STATE,
+        OUT_OF_MEMORY,
+        INVALID_DEVICE_STATE,
+        MESSAGE_CHANNEL_CONGESTED
     }
 
     public enum UsbCcApiCmdSpToHsType : byte
