@@ -77,6 +77,28 @@ namespace InstallerUI.View
   }
   
   /// <summary>
+  /// UserControlInstallProgress
+  /// </summary>
+  public partial class UserControlInstallProgress : UserControl
+  {
+    public UserControlInstallProgress()
+    {
+      InitializeComponent();
+    }
+  }
+
+  /// <summary>
+  /// UserControlDowngrade
+  /// </summary>
+  public partial class UserControlDowngrade : UserControl
+  {
+    public UserControlDowngrade()
+    {
+      InitializeComponent();
+    }
+  }
+
+  /// <summary>
   /// UserControlMainWindow
   /// </summary>
   public partial class UserControlMainWindow : UserControl
