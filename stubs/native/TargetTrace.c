@@ -10,9 +10,9 @@ typedef void (*LogCb)(unsigned char level, const char* file, const char* functio
 enum { SUCCESS, REACHED_INVALID_CODE, NULL_POINTER_RECEIVED, WRONG_ALLOCATED_SIZE, MAILSIZE_WRONG,
        COMMAND_NOT_SUPPORTED, COMMAND_VERSION_NOT_SUPPORTED };
 enum { COMMAND_IND = 0x9C00, COMMAND_RES, COMMAND_REJ, CONFIG_GET, CONFIG_SET, CMD_EXECUTE };
-#define CMD_MAX 4  /* UsbPcLogApiCmdType.MAX */
+#define TRACE_CMD_MAX 4  /* UsbPcLogApiCmdType.MAX */
 #define ERR_MAX 3  /* UsbPcLogApiErrType.ERR_MAX */
-static const char* cmds[CMD_MAX] = { "ASSERT", "ASSERT_SIMPLE", "SR_STATUS_CONNECTION", "SR_STATUS_CHANNEL" };
+static const char* cmds[TRACE_CMD_MAX] = { "ASSERT", "ASSERT_SIMPLE", "SR_STATUS_CONNECTION", "SR_STATUS_CHANNEL" };
 
 static struct { char serial[64]; LogCb cb; } logs[16];
 
@@ -52,7 +52,7 @@ unsigned char TargetTraceCpp_HandleIncomingMail(const char* serial, LogCb cb, co
     *mailType = MAIL_TYPE(data);
     *cmd = MAIL_CMD(data);
     *err = SUCCESS;
-    if (*cmd >= CMD_MAX) {
+    if (*cmd >= TRACE_CMD_MAX) {
         Log(serial, cb, 3, __func__, "trace command %u of an unknown version", *cmd);
         return COMMAND_VERSION_NOT_SUPPORTED;
     }

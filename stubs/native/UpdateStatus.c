@@ -12,7 +12,7 @@ typedef void (*LogCb)(unsigned char level, const char* file, const char* functio
 enum { SUCCESS, REACHED_INVALID_CODE, NULL_POINTER_RECEIVED, WRONG_ALLOCATED_SIZE, MAILSIZE_WRONG,
        COMMAND_NOT_SUPPORTED, COMMAND_VERSION_NOT_SUPPORTED };
 enum { HS_COMMAND_REQ = 0x9B32, HS_COMMAND_CFM, COMMAND_REJ };
-#define CMD_MAX 2  /* UsbUsApiCmdHsToSpType.MAX */
+#define US_CMD_MAX 2  /* UsbUsApiCmdHsToSpType.MAX */
 #define ERR_MAX 3  /* UsbUsApiErrType.MAX */
 #define US_LEN (MAIL_HDR + 4)
 
@@ -64,13 +64,13 @@ unsigned char HsUpdateStatusCpp_HandleIncomingMail(const char* serial, LogCb cb,
     *callId = data[6] | data[7] << 8 | data[8] << 16 | (uint32_t)data[9] << 24;
     *err = SUCCESS;
     Log(serial, cb, 0, __func__, "mail 0x%04X cmd %u callId %u", *mailType, *cmd, *callId);
-    return *cmd >= CMD_MAX ? COMMAND_VERSION_NOT_SUPPORTED : SUCCESS;
+    return *cmd >= US_CMD_MAX ? COMMAND_VERSION_NOT_SUPPORTED : SUCCESS;
 }
 
 unsigned char HsUpdateStatusCpp_GetMailSize(const char* serial, LogCb cb, unsigned short mailType, unsigned char cmd, unsigned char* size)
 {
     if (!size) return NULL_POINTER_RECEIVED;
-    if (mailType != HS_COMMAND_CFM || cmd >= CMD_MAX) {
+    if (mailType != HS_COMMAND_CFM || cmd >= US_CMD_MAX) {
         Log(serial, cb, 3, __func__, "no mail 0x%04X with cmd %u", mailType, cmd);
         return COMMAND_NOT_SUPPORTED;
     }
@@ -83,7 +83,7 @@ unsigned char HsUpdateStatusCpp_GenerateCommandConfirmMail(const char* serial, L
 {
     if (!data) return NULL_POINTER_RECEIVED;
     if (size < US_LEN) return WRONG_ALLOCATED_SIZE;
-    if (cmd >= CMD_MAX) return COMMAND_NOT_SUPPORTED;
+    if (cmd >= US_CMD_MAX) return COMMAND_NOT_SUPPORTED;
     Put(data, HS_COMMAND_CFM, cmd, 0, callId);
     Log(serial, cb, 0, __func__, "HS_COMMAND_CFM cmd %u callId %u", cmd, callId);
     return SUCCESS;

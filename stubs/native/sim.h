@@ -23,6 +23,40 @@ static inline void Mail_SetHdr(unsigned char* m, unsigned type, unsigned cmd, un
 static inline int Mail_Len(const unsigned char* m, int n)
 { return (n < MAIL_HDR || (int)MAIL_LEN(m) < MAIL_HDR || (int)MAIL_LEN(m) > n) ? -1 : (int)MAIL_LEN(m); }
 
+/* ---- Configuration mails (type 0x9900 IND host->base, 0x9901 RES base->host, 0x9902 REJ) ----
+   Commands and status codes are the managed UsbCfgApiCmdType / UsbCfgApiStatusType values. */
+enum { CFG_IND = 0x9900, CFG_RES = 0x9901, CFG_REJ = 0x9902 };
+enum { GET_HS_INFO, SET_71xx_CONFIG, GET_71xx_CONFIG, SET_72xx_CONFIG, GET_72xx_CONFIG, SET_74xx_CONFIG,
+    GET_74xx_CONFIG, SET_EHS_CONFIG, SET_EHS_AUDIO_CONFIG, GET_EHS_INFO, FACTORY_DEFAULT, RESTART,
+    CLEAR_REGISTRATIONS, WIRELESS_HS_STATUS, SYNC_SETTINGS, GET_LANGUAGE_IDS, SMART_RELEASE_STATUS,
+    PC_TOOL_STARTED, GET_REGISTRATIONS, REGISTRATIONS_STATUS, SET_LANGUAGE_IDS, SET_TIME_DATE, SET_TOOL_INFO,
+    SYNC_TIME_DATE_REQUEST, CONFIG_SETTING_CHANGED, SET_EHS_AUDIO_2_CONFIG = 28, BATTERY_CHARGE_STATUS_UPDATE = 36,
+    CMD_MAX };
+enum { ST_SUCCESS = 0, ST_CANNOT_FIND_DEVICE = 129, ST_API_MISMATCH, ST_INVALID_VALUE, ST_INVALID_PARAMETER,
+    ST_INVALID_POINTER, ST_WRONG_SIZE, ST_UNKNOWN_COMMAND = 143, ST_COMMAND_VERSION_UNKNOWN = 146 };
+
+/* Payloads of the RES mails. GET_HS_INFO, WIRELESS_HS_STATUS, SMART_RELEASE_STATUS and
+   BATTERY_CHARGE_STATUS_UPDATE carry an HsInfo; GET_xx_CONFIG and CONFIG_SETTING_CHANGED (and the
+   SET_xx_CONFIG IND) a settings table: count byte, then count u16 LE values indexed by
+   UsbCfgApiSettingsType (0xFE, or 0xFEFE for LANGUAGE_IDENTIFIER, = not supported);
+   GET_REGISTRATIONS and REGISTRATIONS_STATUS a count byte then that many SimReg;
+   GET_LANGUAGE_IDS a count byte then u16 LE ids; GET_EHS_INFO the 21-byte phone model. */
+typedef struct __attribute__((packed)) {
+    uint8_t type_wired, fw_ver_wired, fw_branch_wired, date_wired[5];
+    uint8_t type_wl, fw_ver_wl, fw_branch_wl, date_wl[5];  /* type_wl 0xFF: no headset */
+    uint8_t sr_combo, sr_hs, speakerphone, mmi, sys, bat_charging, bat_level, ipui[5];
+    uint16_t ehs_size, ehs_audio_size;
+    uint8_t n_lang;
+} HsInfo;
+typedef struct __attribute__((packed)) { uint8_t ipui[5], connected; uint32_t device_id; } SimReg;
+#define N_SETTINGS 63
+#define SET_LANG 44  /* LANGUAGE_IDENTIFIER, the only 16-bit setting */
+#define PHONE_MODEL_LEN 21
+/* values 0..bound-1 are valid (enum MAX of each setting's type) */
+static const unsigned char SETTING_BOUND[N_SETTINGS] = { 2, 7, 2, 2, 2, 3, 2, 5, 6, 3, 6, 7, 7, 2, 7, 7, 7, 7,
+    7, 7, 7, 7, 2, 2, 2, 2, 8, 8, 8, 8, 8, 8, 8, 8, 8, 8, 8, 2, 6, 2, 2, 5, 6, 3, 0, 4, 3, 3, 2, 2, 4, 6, 5,
+    4, 2, 2, 2, 2, 4, 5, 2, 2, 2 };
+
 /* ---- devfile.c: the device file named by $HS_DEVICE_FILE ----
    one base per line: SERIAL VID PID AUDIO-ENDPOINT-NAME (VID/PID hex, name = rest of line);
    blank lines and lines starting with # are ignored. */
