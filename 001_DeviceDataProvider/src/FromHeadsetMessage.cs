@@ -32,7 +32,9 @@ namespace DeviceDataProvider
         MuteOff,
         Ignore,
         CommandAccepted,
-        CommandRejected
+        CommandRejected,
+        QdConnected,
+        QdDisconnected
     }
 
     /// <summary>

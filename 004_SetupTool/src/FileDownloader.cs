@@ -25,7 +25,7 @@ namespace SetupTool
                 // Skips a restart only when the URL is queued, or done and its file still exists.
                 // A Failed or Cancelled status always restarts, and so does a Done one whose file
                 // was deleted.
-                if (fileDownloadStatus.State == FileDownloadState.Queued
+                if (fileDownloadStatus.State == FileDownloadState.Downloading
                     || (fileDownloadStatus.State == FileDownloadState.Done && File.Exists(saveAsFileName)))
                 {
                     return;

@@ -9,12 +9,10 @@ using System.Text;
 using System.Threading;
 using CefSharp;
 using DeviceDataProvider;
-using DeviceDataProvider.Helpers;
 using Newtonsoft.Json;
 using NLog;
 using SetupTool.CallControl;
 using SetupTool.Helpers;
-using SetupTool.Logging;
 using SetupTool.Models;
 using SetupTool.Providers;
 using SetupTool.Properties;
@@ -327,7 +325,7 @@ namespace SetupTool
             return Execute(() =>
             {
                 FirmwareUpdateStatus status = DataProvider.GetFirmwareUpdateStatus(serialKey);
-                if (status.state == FirmwareUpdateState.FIRMWARE_UPDATE_SUCCESS)
+                if (status.state == FirmwareUpdateState.UpToDate)
                 {
                     OnFirmwareUpdateDone?.Invoke(serialKey);
                 }
@@ -491,7 +489,7 @@ namespace SetupTool
         {
             return Execute(() =>
             {
-                string dest = Path.Combine(Environment.GetEnvironmentVariable("temp"), Path.GetFileName(url));
+                string dest = Path.Combine(Environment.GetEnvironmentVariable("temp") ?? Path.GetTempPath(), Path.GetFileName(url));
                 FileDownloader.StartDownload(url, dest);
                 return Success;
             });

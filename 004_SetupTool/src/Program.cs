@@ -202,7 +202,7 @@ namespace SetupTool
                             softphonesList.UnsetIfDeviceIsActive(sf.ActiveDeviceSerialKey);
                         }
                     });
-                    softphonesList.SyncActiveDevice(doRefresh: false);
+                    softphonesList.SyncActiveDevice(withDelay: false);
                 }
             }
             catch (Exception ex)
@@ -370,7 +370,7 @@ namespace SetupTool
                 if (device != null)
                 {
                     DevicesTracker.TrackDevice(deviceDataProvider, device);
-                    softphonesList.SyncActiveDevice(doRefresh: true);
+                    softphonesList.SyncActiveDevice(withDelay: true);
 
                     if (IsGUIAvailable)
                     {
@@ -395,7 +395,7 @@ namespace SetupTool
                 hostInterop.RemoveDevice(args.serialKey);
 
                 softphonesList.UnsetIfDeviceIsActive(args.serialKey);
-                softphonesList.SyncActiveDevice(doRefresh: true);
+                softphonesList.SyncActiveDevice(withDelay: true);
 
                 if (IsGUIAvailable)
                 {
@@ -414,11 +414,11 @@ namespace SetupTool
             {
                 if (IsGUIAvailable && !updateMonitor.IsDisabled && args != null)
                 {
-                    if (args.hsMessage == ConfigMessageType.Plugin)
+                    if (args.hsMessage == ConfigMessageType.WirelessHeadsetStatus)
                     {
                         MainForm.RefreshDevices();
                     }
-                    else if (args.hsMessage == ConfigMessageType.SettingsChanged)
+                    else if (args.hsMessage == ConfigMessageType.ConfigSettingChanged)
                     {
                         MainForm.RefreshDeviceSettings(args.serialKey);
                     }
@@ -447,14 +447,14 @@ namespace SetupTool
                     // Each active capture endpoint is matched to a headset by its friendly name;
                     // endpoints whose name resolves to another serial, or to none, are skipped, so
                     // one event can change several endpoints that map to the same serial.
-                    var serialKey = deviceDataProvider.GetSerialKeyFromFriendlyName(captureDevice.FriendlyName, AudioDeviceType.Headset);
+                    var serialKey = deviceDataProvider.GetSerialKeyFromFriendlyName(captureDevice.FriendlyName, AudioDeviceType.RecordingDevice);
                     if (args.serialKey != serialKey)
                         continue;
 
                     // The Windows capture endpoint is muted exactly when the event type is
-                    // Connected and unmuted for every other event type, so adding a new event type
+                    // MuteOn and unmuted for every other event type, so adding a new event type
                     // unmutes the microphone.
-                    captureDevice.AudioEndpointVolume.Mute = args.hsEvent == HeadsetStatusEventType.Connected;
+                    captureDevice.AudioEndpointVolume.Mute = args.hsEvent == HeadsetStatusEventType.MuteOn;
 
                     logger.Trace("Mute status for Windows device has been set to: {0}", args.hsEvent);
                 }
@@ -735,7 +735,7 @@ namespace SetupTool
                    
                     // Softphone integrations are disabled last, after update checks and device
                     // tracking have stopped.
-                    softphonesList.DisableAll(sync: true);
+                    softphonesList.DisableAll(shutDownMode: true);
                 });
             }
             catch (Exception ex)

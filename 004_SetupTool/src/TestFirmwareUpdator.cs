@@ -25,14 +25,14 @@ namespace SetupTool
             // Each stage maps to the percentage reported while that stage is current.
             var states = new Dictionary<FirmwareUpdateState, int>
             {
-                { FirmwareUpdateState.NotStarted, 0},
-                { FirmwareUpdateState.Verifying, 1},
-                { FirmwareUpdateState.Sent, 10},
-                { FirmwareUpdateState.Storing, 30},
-                { FirmwareUpdateState.Verified, 60},
-                { FirmwareUpdateState.Cleanup, 80},
-                { FirmwareUpdateState.Committed, 99},
-                { FirmwareUpdateState.Complete, 100},
+                { FirmwareUpdateState.Unknown, 0},
+                { FirmwareUpdateState.Checking, 1},
+                { FirmwareUpdateState.UpdatePending, 10},
+                { FirmwareUpdateState.Writing, 30},
+                { FirmwareUpdateState.Verifying, 60},
+                { FirmwareUpdateState.Erasing, 80},
+                { FirmwareUpdateState.DeviceRestarting, 99},
+                { FirmwareUpdateState.UpToDate, 100},
             };
             foreach (var state in states)
             {
@@ -41,7 +41,7 @@ namespace SetupTool
 
                 // At Committed the device is unplugged for six seconds and then plugged back in. A
                 // caller polling during this time sees 99 percent for about eight seconds in all.
-                if (currentStatus == FirmwareUpdateState.Committed)
+                if (currentStatus == FirmwareUpdateState.DeviceRestarting)
                 {
                     provider.UnplugDevice(serialKey);
                     Thread.Sleep(6000);

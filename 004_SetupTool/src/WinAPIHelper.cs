@@ -68,7 +68,7 @@ namespace SetupTool
         public static WinVersion GetWinVersion()
         {
             OperatingSystem osInfo = Environment.OSVersion;
-            switch (osInfo.Version.Major)
+            switch (osInfo.Platform == PlatformID.Win32NT ? osInfo.Version.Major : 0)
             {
                 // Only 6.1, 6.2 and 6.3 are recognised. 6.0 and other minors give Unknown.
                 case 6:

@@ -70,7 +70,7 @@ namespace HsHid
 
         public HidDeviceEventArgs(ref HsHidMonitor.HidDeviceEntryType entry)
         {
-            string serial = new string(entry.Serial ?? new char[0]);
+            string serial = new string(Array.ConvertAll(entry.Serial ?? new ushort[0], c => (char)c));
             int end = serial.IndexOf('\0');
             serialNumber = end >= 0 ? serial.Substring(0, end) : serial;
             devicePath = entry.DevPath;

@@ -30,7 +30,7 @@ namespace HsHid
             /// keep this exact count and element size.
             /// </summary>
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 50, ArraySubType = UnmanagedType.I2)]
-            public char[] Serial;
+            public ushort[] Serial;
         };
 
         protected static Logger logger = LogManager.GetCurrentClassLogger();

@@ -105,7 +105,7 @@ namespace SetupTool.Helpers
                             // padding.
                             var sign = Convert.FromBase64String(File.ReadAllText(signaturePath));
                             var firmwareFile = File.ReadAllBytes(firmwarePath);
-                            verified = rsa.VerifyData(firmwareFile, typeof(SHA256), sign);
+                            verified = rsa.VerifyData(firmwareFile, "SHA256", sign);
                             if (!verified)
                             {
                                 logger.Warn("Verification of signed firmware failed. firmwarePath: {0}", firmwarePath);

@@ -1,4 +1,3 @@
-using SetupTool.ProxyService;
 using System;
 using System.IO;
 using System.Windows.Forms;

@@ -45,7 +45,7 @@ namespace SetupTool.Softphones
             try
             {
                 // Connect and disconnect notices carry no button action and are ignored here.
-                if (args.hsEvent == HeadsetEventType.QD_DISCONN || args.hsEvent == HeadsetEventType.QD_CONN)
+                if (args.hsEvent == HeadsetEventType.QdDisconnected || args.hsEvent == HeadsetEventType.QdConnected)
                 {
                     return;
                 }
@@ -73,16 +73,16 @@ namespace SetupTool.Softphones
 
                     switch (args.hsEvent)
                     {
-                        case HeadsetEventType.HOOK_OFF:
+                        case HeadsetEventType.HookOff:
                             eventType = SoftphoneEventType.HookOff;
                             break;
-                        case HeadsetEventType.REJECT:
+                        case HeadsetEventType.Reject:
                             SoftphoneCallState rejectedCall;
                             multiCall.RejectCall(out rejectedCall);
                             baseCallState = rejectedCall;
                             eventType = SoftphoneEventType.Reject;
                             break;
-                        case HeadsetEventType.HOOK_ON:
+                        case HeadsetEventType.HookOn:
                             // Hang-up uses the priority lookup with true; a held call found there
                             // is ended in local state before the app is told.
                             baseCallState = multiCall.GetFirstByPriority(true);
@@ -92,15 +92,15 @@ namespace SetupTool.Softphones
                             }
                             eventType = SoftphoneEventType.HookOn;
                             break;
-                        case HeadsetEventType.MUTE_ON:
+                        case HeadsetEventType.MuteOn:
                             baseCallState = multiCall.GetFirstByPriority(true);
                             eventType = SoftphoneEventType.MuteOn;
                             break;
-                        case HeadsetEventType.MUTE_OFF:
+                        case HeadsetEventType.MuteOff:
                             baseCallState = multiCall.GetFirstByPriority(true);
                             eventType = SoftphoneEventType.MuteOff;
                             break;
-                        case HeadsetEventType.HOLD:
+                        case HeadsetEventType.Hold:
                             baseCallState = multiCall.GetFirstByPriority(true);
                             // Hold is not sent while the chosen call is still dialing out;
                             // eventType stays null, so nothing is sent.
@@ -111,14 +111,14 @@ namespace SetupTool.Softphones
                             }
                             eventType = SoftphoneEventType.Hold;
                             break;
-                        case HeadsetEventType.RESUME:
+                        case HeadsetEventType.Unhold:
                             baseCallState = multiCall.GetFirstByPriority(true);
                             eventType = SoftphoneEventType.Unhold;
                             break;
-                        case HeadsetEventType.IGNORE:
+                        case HeadsetEventType.Ignore:
                             eventType = SoftphoneEventType.Ignore;
                             break;
-                        case HeadsetEventType.PLACE_ACTIVE_HOLD:
+                        case HeadsetEventType.CallSwap:
                             SoftphoneCallState activeCall, heldCall;
                             // Swap takes two events: the old active call is put on hold first,
                             // then the old held call is resumed by the shared send below.
@@ -130,7 +130,7 @@ namespace SetupTool.Softphones
                             baseCallState = heldCall;
                             eventType = SoftphoneEventType.Unhold;
                             break;
-                        case HeadsetEventType.END_ACCEPT:
+                        case HeadsetEventType.EndAndAccept:
                             SoftphoneCallState updatedCall, acceptedCall;
                             multiCall.EndAndAccept(out updatedCall, out acceptedCall);
                             // Ends the current call and answers the waiting one, in that order;
@@ -139,7 +139,7 @@ namespace SetupTool.Softphones
                             baseCallState = acceptedCall;
                             eventType = SoftphoneEventType.HookOff;
                             break;
-                        case HeadsetEventType.ANSWER:
+                        case HeadsetEventType.HoldAndAccept:
                             // Answer targets the first ringing call; when none rings,
                             // baseCallState is null and the guard below skips sending.
                             baseCallState = multiCall.GetFirstRinging();

@@ -1,23 +1,3 @@
-using CefSharp.WinForms;
-using DeviceDataProvider;
-using NLog;
-using System.IO.MemoryMappedFiles;
-using System.Net.NetworkInformation;
-using System.Security.Principal;
-using CefSharp;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography.X509Certificates;
-using Microsoft.Lync.Model;
-using Microsoft.Lync.Model.Conversation;
-using Microsoft.Lync.Model.Extensibility;
-using SetupTool.Helpers;
-using System.Security.Cryptography;
-using NAudio.CoreAudioApi;
-using NAudio.CoreAudioApi.Interfaces;
-using NAudio;
-using System.Windows.Forms;
-using SetupTool.Softphones;
-
 namespace SetupTool.Updates
 {
     /// <summary>

@@ -335,7 +335,7 @@ namespace SetupTool.Softphones.Galdevia
 
                         string deviceName = (string)galdeviaJsonObj.GetValue("deviceName");
                         string serialKey = deviceDataProvider.GetSerialKeyFromFriendlyName(deviceName,
-                            deviceType == "playbackDevice" ? DeviceDataProvider.AudioDeviceType.Playback : DeviceDataProvider.AudioDeviceType.Recording);
+                            deviceType == "playbackDevice" ? DeviceDataProvider.AudioDeviceType.PlaybackDevice : DeviceDataProvider.AudioDeviceType.RecordingDevice);
 
                         if (!string.IsNullOrEmpty(serialKey))
                         {

@@ -116,6 +116,53 @@ namespace SetupTool.Softphones.Galdevia
             }
         }
 
+        /// <summary>
+        /// Registers with one-X and holds the connection until the softphone is disabled; Disable
+        /// unregisters and raises the disconnect in BeforeStayingConnectedStopped. A failed
+        /// registration is retried on the next pass, 5 seconds later.
+        /// </summary>
+        protected override void ConnectToSoftphone()
+        {
+            try
+            {
+                oneXInterface.EstablishedEvent += GaldeviaHeadset_EstablishedEvent;
+                oneXInterface.HeldEvent += GaldeviaHeadset_HeldEvent;
+                oneXInterface.IncomingSessionEvent += GaldeviaHeadset_IncomingSessionEvent;
+                oneXInterface.MuteStateEvent += GaldeviaHeadset_MuteStateEvent;
+                oneXInterface.SessionCreatedEvent += GaldeviaHeadset_SessionCreatedEvent;
+                oneXInterface.SessionEndedEvent += GaldeviaHeadset_SessionEndedEvent;
+                oneXInterface.UnheldEvent += GaldeviaHeadset_UnheldEvent;
+
+                oneXInterface.Register();
+                StartMonitoringActiveDevice();
+                RaiseConnectedEvent();
+
+                while (Enabled)
+                {
+                    System.Threading.Thread.Sleep(500);
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Warn(ex, "Softphone: {0} could not be connected.", Name);
+                if (!ShutDownMode)
+                {
+                    System.Threading.Thread.Sleep(5000);
+                }
+            }
+            finally
+            {
+                // Detached so a later pass or Enable does not attach the handlers twice.
+                oneXInterface.EstablishedEvent -= GaldeviaHeadset_EstablishedEvent;
+                oneXInterface.HeldEvent -= GaldeviaHeadset_HeldEvent;
+                oneXInterface.IncomingSessionEvent -= GaldeviaHeadset_IncomingSessionEvent;
+                oneXInterface.MuteStateEvent -= GaldeviaHeadset_MuteStateEvent;
+                oneXInterface.SessionCreatedEvent -= GaldeviaHeadset_SessionCreatedEvent;
+                oneXInterface.SessionEndedEvent -= GaldeviaHeadset_SessionEndedEvent;
+                oneXInterface.UnheldEvent -= GaldeviaHeadset_UnheldEvent;
+            }
+        }
+
         private void StartMonitoringActiveDevice()
         {
             timer = new Timer();
@@ -328,7 +375,7 @@ namespace SetupTool.Softphones.Galdevia
                 var activePlaybackDevice = key?.GetValue("ActivePlaybackDevice");
                 if (activePlaybackDevice != null)
                 {
-                    activeDeviceSerial = deviceDataProvider.GetSerialKeyFromFriendlyName(activePlaybackDevice.ToString(), DeviceDataProvider.AudioDeviceType.Playback);
+                    activeDeviceSerial = deviceDataProvider.GetSerialKeyFromFriendlyName(activePlaybackDevice.ToString(), DeviceDataProvider.AudioDeviceType.PlaybackDevice);
                     deviceInRegistry = true;
                 }
                 if (!string.IsNullOrEmpty(activeDeviceSerial))
@@ -339,14 +386,14 @@ namespace SetupTool.Softphones.Galdevia
                 var activeRealRecordingDevice = key?.GetValue("ActiveRealRecordingDevice");
                 if (activeRealRecordingDevice != null)
                 {
-                    activeDeviceSerial = deviceDataProvider.GetSerialKeyFromFriendlyName(activeRealRecordingDevice.ToString(), DeviceDataProvider.AudioDeviceType.Recording);
+                    activeDeviceSerial = deviceDataProvider.GetSerialKeyFromFriendlyName(activeRealRecordingDevice.ToString(), DeviceDataProvider.AudioDeviceType.RecordingDevice);
                     deviceInRegistry = true;
                 }
             }
             if (!deviceInRegistry)
             {
-                var defaultPlayback = deviceDataProvider.GetDefaultAudioDevice(DeviceDataProvider.AudioDeviceType.Playback);
-                activeDeviceSerial = deviceDataProvider.GetSerialKeyFromFriendlyName(defaultPlayback, DeviceDataProvider.AudioDeviceType.Playback);
+                var defaultPlayback = deviceDataProvider.GetDefaultAudioDevice(DeviceDataProvider.AudioDeviceType.PlaybackDevice);
+                activeDeviceSerial = deviceDataProvider.GetSerialKeyFromFriendlyName(defaultPlayback, DeviceDataProvider.AudioDeviceType.PlaybackDevice);
             }
 
             return activeDeviceSerial;
