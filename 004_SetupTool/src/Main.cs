@@ -306,6 +306,35 @@ namespace SetupTool
         protected override void OnHandleCreated(EventArgs e)
         {
             base.OnHandleCreated(e);
+
+            try
+            {
+                IntPtr sysMenu = WinAPIHelper.GetSystemMenu(Handle, false);
+                WinAPIHelper.AppendMenu(sysMenu, MF_SEPARATOR, 0, string.Empty);
+                WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_SHOW_DEV_TOOLS, "Show dev tools");
+                WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_REFRESH, "Refresh");
+                WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_CHECK_UPDATES, "Check for updates");
+
+                if (hostInterop.DataProvider is TestDeviceDataProvider dp)
+                {
+                    var testDevices = dp.TestDevices;
+                    WinAPIHelper.AppendMenu(sysMenu, MF_SEPARATOR, 0, string.Empty);
+                    for (int i = 0; i < testDevices.Count; i++)
+                        WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_CHECK_UPDATES + i + 1, "Plug/unplug " + testDevices[i].serialKeyFP);
+
+                    sysMenuSmartReleaseBegin = SYSMENU_CHECK_UPDATES + testDevices.Count;
+                    WinAPIHelper.AppendMenu(sysMenu, MF_SEPARATOR, 0, string.Empty);
+                    for (int i = 0; i < testDevices.Count; i++)
+                    {
+                        smartReleaseDevices[sysMenuSmartReleaseBegin + i + 1] = i;
+                        WinAPIHelper.AppendMenu(sysMenu, MF_STRING, sysMenuSmartReleaseBegin + i + 1, "Toggle smart release " + testDevices[i].serialKeyFP);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex);
+            }
         }
 
         protected override void WndProc(ref Message m)

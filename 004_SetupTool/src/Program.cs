@@ -97,7 +97,7 @@ namespace SetupTool
                     keepUIThreadForm.Show();
                     keepUIThreadForm.Visible = false;
 
-                    deviceDataProvider = new HsDeviceDataProvider();
+                    deviceDataProvider = Array.Exists(args, a => a.ToLower() == "-test") ? new TestDeviceDataProvider() : (IDeviceDataProvider)new HsDeviceDataProvider();
                     webUIBaseUrl = "embed://Embed/index.html";
 
                     deviceStatesList = new DeviceStatesList(deviceDataProvider);
