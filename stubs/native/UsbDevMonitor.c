@@ -35,6 +35,22 @@ static void Report(EntryCb cb, const DevEntry* d, const char* what)
     if (cb) cb(&e);
 }
 
+typedef struct { EntryCb cb; const DevEntry* d; const char* what; } Call;
+static void* CallReport(void* a)
+{
+    Call* c = a;
+    if (c->d) Report(c->cb, c->d, c->what);
+    else if (enumDone) enumDone();
+    return NULL;
+}
+/* a lasting thread that entered the managed runtime keeps Mono from exiting: call from a brief one */
+static void Brief(EntryCb cb, const DevEntry* d, const char* what)
+{
+    Call c = { cb, d, what };
+    pthread_t t;
+    if (pthread_create(&t, NULL, CallReport, &c) == 0) pthread_join(t, NULL);
+}
+
 static int Listed(const DevEntry* list, int n, const char* serial)
 {
     for (int i = 0; i < n; i++)
@@ -47,15 +63,15 @@ static void* Watch(void* arg)
     static DevEntry was[64], now[64];
     int nwas = DevFile_Read(was, 64), nnow;
     (void)arg;
-    for (int i = 0; i < nwas; i++) Report(inserted, &was[i], "inserted");
-    if (enumDone) enumDone();
+    for (int i = 0; i < nwas; i++) Brief(inserted, &was[i], "inserted");
+    Brief(NULL, NULL, NULL);
     while (running) {
         usleep(200000);
         nnow = DevFile_Read(now, 64);
         for (int i = 0; i < nwas; i++)
-            if (!Listed(now, nnow, was[i].serial)) Report(removed, &was[i], "removed");
+            if (!Listed(now, nnow, was[i].serial)) Brief(removed, &was[i], "removed");
         for (int i = 0; i < nnow; i++)
-            if (!Listed(was, nwas, now[i].serial)) Report(inserted, &now[i], "inserted");
+            if (!Listed(was, nwas, now[i].serial)) Brief(inserted, &now[i], "inserted");
         memcpy(was, now, sizeof now);
         nwas = nnow;
     }
