@@ -1311,8 +1311,8 @@ namespace DeviceDataProvider
                 // For a combined file (device id 0D9AFFFF) the overall percent is split into two
                 // halves. The first device (deviceNr 0) reports 0..50 and the second (deviceNr 1)
                 // reports 50..100. Example: 98 on deviceNr 1 gives 50 + 49 = 99; 98 on deviceNr 0
-                // gives 49.
-                if (firmwareFileInfo != null && firmwareFileInfo.deviceId == "0D9AFFFF")
+                // gives 49. UpToDate ends the whole update and stays at 100.
+                if (firmwareFileInfo != null && firmwareFileInfo.deviceId == "0D9AFFFF" && result.state != FirmwareUpdateState.UpToDate)
                 {
                     if (deviceNr == 0)
                     {

@@ -39,7 +39,7 @@ namespace SetupTool
                 currentStatus = state.Key;
                 currentPercent = state.Value;
 
-                // At Committed the device is unplugged for six seconds and then plugged back in. A
+                // At DeviceRestarting the device is unplugged for six seconds and then plugged back in. A
                 // caller polling during this time sees 99 percent for about eight seconds in all.
                 if (currentStatus == FirmwareUpdateState.DeviceRestarting)
                 {
@@ -47,7 +47,7 @@ namespace SetupTool
                     Thread.Sleep(6000);
                     provider.PlugInDevice(serialKey);
                 }
-                // Each stage stays visible for two seconds. Complete is the last stage set, so it
+                // Each stage stays visible for two seconds. UpToDate is the last stage set, so it
                 // is still reported after the thread ends.
                 Thread.Sleep(2000);
             }

@@ -75,6 +75,9 @@ int FirmwareUpdate_GetFileInfo(const char* path, uint32_t* deviceId, char* name,
     return ok;
 }
 
+typedef struct { NotifyCb cb; int present; } NotifyCall;
+static void* CallNotify(void* arg) { NotifyCall* c = arg; c->cb(c->present); return NULL; }
+
 static void* Watch(void* arg)
 {
     unsigned my = (unsigned)(uintptr_t)arg;
@@ -88,7 +91,11 @@ static void* Watch(void* arg)
         pthread_mutex_unlock(&M);
         if (!live) return NULL;
         int now = DevFile_Find(s, NULL);
-        if (now != was && cb) cb(now);
+        if (now != was && cb) { /* a lasting thread that entered the managed runtime keeps Mono from exiting: call from a brief one */
+            NotifyCall c = { cb, now };
+            pthread_t t;
+            if (pthread_create(&t, NULL, CallNotify, &c) == 0) pthread_join(t, NULL);
+        }
         was = now;
     }
 }
@@ -192,6 +199,7 @@ static void* Update(void* arg)
         if (pads) strcpy(file, paths[i]);
     }
     pthread_mutex_unlock(&M);
+    usleep(STEP_US); /* the base answers the update request */
     if (!Report(my, 0, DS_UPDATE_PENDING, -1, 0)) return NULL;
     if (!model || !pads) {
         FwuLog(s, "%s%s", !model ? "no device" : found ? "no files matching" : "no files found", "");
@@ -213,6 +221,7 @@ static void* Update(void* arg)
             }
     }
     if (!Report(my, pads - 1, DS_NO_DEVICE, -1, 0)) return NULL; /* restarting */
+    usleep(4 * STEP_US);
     FwuLog(s, "done %s %s", pads == 2 ? in.name : h.name, pads == 2 ? in.variant : h.variant);
     for (int pad = 0; pad < pads; pad++) Report(my, pad, DS_UP_TO_DATE, -1, 0);
     return NULL;

@@ -46,7 +46,7 @@ static void LogState(SimBase* b, Cc* s)
 
 static void Command(SimBase* b, Cc* s, unsigned cmd, uint32_t id)
 {
-    if (cmd >= SP_MAX || s->reject) { /* unknown command, or a reject asked for by the ccreject event */
+    if (cmd >= SP_MAX || (s->reject && cmd != PING)) { /* unknown command, or a reject asked for by the ccreject event */
         unsigned err = cmd >= SP_MAX ? 1 : s->reject - 1;
         SimBase_Log(b, "CC REJ %s err=%u", cmd < SP_MAX ? spNames[cmd] : "?", err);
         Send(b, CC_REJ, cmd, err, id, 1);
@@ -105,8 +105,9 @@ int SimCc_Event(SimBase* b, const char* word, const char* arg)
         Send(b, US_REQ, on ? 0 : 1, 0, s->callId, 2);
         return 1;
     }
-    if (!strcmp(word, "ccreject")) { /* the next SP command is rejected with UsbCcApiErrType ARG (default 0) */
+    if (!strcmp(word, "ccreject")) { /* the next SP command but PING is rejected with UsbCcApiErrType ARG (default 0) */
         s->reject = 1 + (unsigned)atoi(arg) % 3;
+        SimBase_Log(b, "STATE ccreject=%d", s->reject - 1);
         return 1;
     }
     if (!strcmp(word, "trace")) {
