@@ -214,7 +214,7 @@ namespace SetupTool.Softphones.Galdevia
                                 if (openBrackets == 0)
                                 {
                                     // Remove the prefix "\0"
-                                    if (rawJson.StartsWith("\0"))
+                                    if (rawJson.StartsWith("\0", StringComparison.Ordinal))
                                     {
                                         // The NUL that ends the previous message shows up at the
                                         // start of the next one. Only a single leading NUL is
