@@ -29,8 +29,14 @@ namespace Tests.SetupTool
     }
 
     /// <summary>SetupTool with Equinox enabled, the softphone stand-in on the pipe using base 7251 as its audio device.</summary>
-    public class SoftphoneEquinoxTests
+    public class SoftphoneEquinoxTests : IClassFixture<SoftphoneEquinoxTests.Disabling>
     {
+        /// <summary>Disables Equinox after the class's tests, so its connection thread ends before the process does.</summary>
+        public class Disabling : IDisposable
+        {
+            public void Dispose() => host.UpdateSoftphoneState(GaldeviaEquinox.SoftphoneDisplayName, false);
+        }
+
         private static readonly List<string> said = new List<string>();
         private static readonly Softphone phone = new Softphone("Headset Base 7251", s => { lock (said) said.Add(s); });
         private static readonly DeviceStatesList states = new DeviceStatesList(Sim.Provider);
