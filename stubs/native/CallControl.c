@@ -1,13 +1,10 @@
 /* Stands in for the headset maker's CallControl.dll (HsCallControl.cs): encodes and decodes the
    call-control mails (0x9B00..0x9B04) exchanged with the simulated bases. Mail layout in sim.h:
    header, then the call id (u32 little endian); a REJ carries its UsbCcApiErrType in the status byte. */
-#include <stdarg.h>
 #include <stdint.h>
-#include <stdio.h>
-#include <string.h>
 #include "sim.h"
+#include "codec.h"
 
-typedef void (*LogCb)(unsigned char level, const char* file, const char* function, const char* text);
 enum { SUCCESS, REACHED_INVALID_CODE, NULL_POINTER_RECEIVED, WRONG_ALLOCATED_SIZE, MAILSIZE_WRONG,
        COMMAND_NOT_SUPPORTED, COMMAND_VERSION_NOT_SUPPORTED };
 enum { SP_COMMAND_IND = 0x9B00, SP_COMMAND_RES, HS_COMMAND_REQ, HS_COMMAND_CFM, COMMAND_REJ };
@@ -15,37 +12,6 @@ enum { SP_COMMAND_IND = 0x9B00, SP_COMMAND_RES, HS_COMMAND_REQ, HS_COMMAND_CFM, 
 #define HS_MAX 13  /* UsbCcApiCmdHsToSpType.MAX */
 #define ERR_MAX 3  /* UsbCcApiErrType.MAX */
 #define CC_LEN (MAIL_HDR + 4)
-
-static struct { char serial[64]; LogCb cb; } logs[16];
-
-static void Log(const char* serial, LogCb cb, int level, const char* function, const char* fmt, ...)
-{
-    char text[256];
-    va_list ap;
-    for (int i = 0; !cb && serial && i < 16; i++)
-        if (!strcmp(logs[i].serial, serial)) cb = logs[i].cb;
-    if (!cb) return;
-    va_start(ap, fmt);
-    vsnprintf(text, sizeof text, fmt, ap);
-    va_end(ap);
-    cb(level, __FILE__, function, text);
-}
-
-void SetLogCallBackFunction(const char* serial, LogCb cb)
-{
-    for (int i = 0; serial && i < 16; i++)
-        if (!strcmp(logs[i].serial, serial) || !logs[i].cb) {
-            snprintf(logs[i].serial, sizeof logs[i].serial, "%s", serial);
-            logs[i].cb = cb;
-            return;
-        }
-}
-
-static void Put(unsigned char* m, unsigned type, unsigned cmd, unsigned status, uint32_t callId)
-{
-    Mail_SetHdr(m, type, cmd, status, CC_LEN);
-    for (int i = 0; i < 4; i++) m[MAIL_HDR + i] = callId >> 8 * i;
-}
 
 unsigned char HsCallControlCpp_HandleIncomingMail(const char* serial, LogCb cb, const unsigned char* data, unsigned char size,
     unsigned short* mailType, unsigned char* cmd, uint32_t* callId, unsigned char* err)

@@ -1,43 +1,15 @@
 /* Stands in for the headset maker's TargetTrace.dll (HsTargetTrace.cs): decodes the trace mails of
    the simulated bases (0x9C03..0x9C05: status byte = trace level 0..4, payload = text) into the log
    callback, and encodes the reject mail (0x9C02, UsbPcLogApiErrType in the status byte). */
-#include <stdarg.h>
-#include <stdio.h>
-#include <string.h>
 #include "sim.h"
+#include "codec.h"
 
-typedef void (*LogCb)(unsigned char level, const char* file, const char* function, const char* text);
 enum { SUCCESS, REACHED_INVALID_CODE, NULL_POINTER_RECEIVED, WRONG_ALLOCATED_SIZE, MAILSIZE_WRONG,
        COMMAND_NOT_SUPPORTED, COMMAND_VERSION_NOT_SUPPORTED };
 enum { COMMAND_IND = 0x9C00, COMMAND_RES, COMMAND_REJ, CONFIG_GET, CONFIG_SET, CMD_EXECUTE };
 #define TRACE_CMD_MAX 4  /* UsbPcLogApiCmdType.MAX */
 #define ERR_MAX 3  /* UsbPcLogApiErrType.ERR_MAX */
 static const char* cmds[TRACE_CMD_MAX] = { "ASSERT", "ASSERT_SIMPLE", "SR_STATUS_CONNECTION", "SR_STATUS_CHANNEL" };
-
-static struct { char serial[64]; LogCb cb; } logs[16];
-
-static void Log(const char* serial, LogCb cb, int level, const char* function, const char* fmt, ...)
-{
-    char text[512];
-    va_list ap;
-    for (int i = 0; !cb && serial && i < 16; i++)
-        if (!strcmp(logs[i].serial, serial)) cb = logs[i].cb;
-    if (!cb) return;
-    va_start(ap, fmt);
-    vsnprintf(text, sizeof text, fmt, ap);
-    va_end(ap);
-    cb(level, __FILE__, function, text);
-}
-
-void SetLogCallBackFunction(const char* serial, LogCb cb)
-{
-    for (int i = 0; serial && i < 16; i++)
-        if (!strcmp(logs[i].serial, serial) || !logs[i].cb) {
-            snprintf(logs[i].serial, sizeof logs[i].serial, "%s", serial);
-            logs[i].cb = cb;
-            return;
-        }
-}
 
 unsigned char TargetTraceCpp_HandleIncomingMail(const char* serial, LogCb cb, const unsigned char* data, unsigned char size,
     unsigned short* mailType, unsigned char* cmd, unsigned char* err)
