@@ -169,8 +169,9 @@ namespace SetupTool
                 },
                 () =>
                 {
-                    // If it's already running, show the window.
-                    if (MainForm != null)
+                    // If it's already running, show the window once start-up has finished (the
+                    // tray icon is up), also when "-hide" kept it closed.
+                    if (sysTrayMenu != null)
                         ShowMainForm();
                 });
 
