@@ -307,6 +307,16 @@ namespace SetupTool
         {
             base.OnHandleCreated(e);
 
+            // The id mapping is filled before any user32 call, so the ids work even where the
+            // menu cannot be drawn.
+            var testDevices = (hostInterop.DataProvider as TestDeviceDataProvider)?.TestDevices;
+            if (testDevices != null)
+            {
+                sysMenuSmartReleaseBegin = SYSMENU_CHECK_UPDATES + testDevices.Count;
+                for (int i = 0; i < testDevices.Count; i++)
+                    smartReleaseDevices[sysMenuSmartReleaseBegin + i + 1] = i;
+            }
+
             try
             {
                 IntPtr sysMenu = WinAPIHelper.GetSystemMenu(Handle, false);
@@ -315,20 +325,15 @@ namespace SetupTool
                 WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_REFRESH, "Refresh");
                 WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_CHECK_UPDATES, "Check for updates");
 
-                if (hostInterop.DataProvider is TestDeviceDataProvider dp)
+                if (testDevices != null)
                 {
-                    var testDevices = dp.TestDevices;
                     WinAPIHelper.AppendMenu(sysMenu, MF_SEPARATOR, 0, string.Empty);
                     for (int i = 0; i < testDevices.Count; i++)
                         WinAPIHelper.AppendMenu(sysMenu, MF_STRING, SYSMENU_CHECK_UPDATES + i + 1, "Plug/unplug " + testDevices[i].serialKeyFP);
 
-                    sysMenuSmartReleaseBegin = SYSMENU_CHECK_UPDATES + testDevices.Count;
                     WinAPIHelper.AppendMenu(sysMenu, MF_SEPARATOR, 0, string.Empty);
                     for (int i = 0; i < testDevices.Count; i++)
-                    {
-                        smartReleaseDevices[sysMenuSmartReleaseBegin + i + 1] = i;
                         WinAPIHelper.AppendMenu(sysMenu, MF_STRING, sysMenuSmartReleaseBegin + i + 1, "Toggle smart release " + testDevices[i].serialKeyFP);
-                    }
                 }
             }
             catch (Exception ex)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using DeviceDataProvider;
 using Newtonsoft.Json.Linq;
 using SetupTool;
@@ -67,6 +68,27 @@ namespace Tests.SetupTool
             Assert.Equal(SmartReleaseHeadsetType.Stereo, provider.GetDevice(key).smartReleaseHeadset);
             Assert.Equal(ConfigMessageType.SmartReleaseStatus, message);
             Assert.False(provider.IsSmartRelease(provider.TestDevices[0].serialKeyFP));
+        }
+
+        /// <summary>The main window, to which a system-menu command is sent as WM_SYSCOMMAND.</summary>
+        private class Window : Main
+        {
+            public Window(HostInterop host) : base(host, "embed://Embed/index.html") { }
+
+            public void SystemCommand(int id)
+            {
+                var message = Message.Create(Handle, 0x0112, (System.IntPtr)id, System.IntPtr.Zero);
+                WndProc(ref message);
+            }
+        }
+
+        [Fact]
+        public void TheSystemMenuTogglesSmartReleaseOfATestDevice()
+        {
+            using (var window = new Window(new HostInterop(provider)))
+                window.SystemCommand(3 + provider.TestDevices.Count + 2);
+
+            Assert.Equal(SmartReleaseHeadsetType.Stereo, provider.GetDevice(provider.TestDevices[1].serialKeyFP).smartReleaseHeadset);
         }
 
         [Fact]
