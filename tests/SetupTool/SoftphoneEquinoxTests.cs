@@ -152,5 +152,18 @@ namespace Tests.SetupTool
             Assert.True(BaseIs("ring=1"));
             phone.Command("end");
         }
+
+        [Fact]
+        public void LosingTheAudioDeviceClearsTheCallFromItsBase()
+        {
+            Ring();
+            phone.AudioDevice = "";
+            Assert.True(Sim.WaitFor(() => equinox.ActiveDeviceSerialKey == ""));
+            Assert.True(BaseIs("ring=0 hook=on"));
+            Assert.Equal("", DeviceStatePresenter.StateToString(states.Get(key)));
+
+            Connect();
+            phone.Command("end");
+        }
     }
 }

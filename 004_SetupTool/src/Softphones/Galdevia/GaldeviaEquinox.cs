@@ -409,11 +409,10 @@ namespace SetupTool.Softphones.Galdevia
             {
                 // No active audio device found
                 case 500:
-                    // Error 500 is commented as "no active audio device". It clears the key;
-                    // passing the now-empty key means only the clearing step runs and no call list
-                    // is asked for.
-                    ActiveDeviceSerialKey = string.Empty;
-                    UpdateActiveDeviceCallState(ActiveDeviceSerialKey);
+                    // Error 500 is commented as "no active audio device". The old device's calls
+                    // are cleared with the old key, then the key becomes empty, so no call list is
+                    // asked for.
+                    UpdateActiveDeviceCallState(string.Empty);
                     break;
                 default:
                     break;
