@@ -200,7 +200,10 @@ namespace SetupTool.Updates
                 || (!string.IsNullOrEmpty(d.modelNamePP) && HasNewFirmware(d.modelNamePP, d.serialKeyFP, d.firmwareVersionPP)));
             if (device != null && DateTime.Now - Settings.Default.LastFWNotification >= NotificationPeriod)
             {
-                NotificationsHelper.Display(new[] { "Firmware update", $"New firmware is available for {device.modelNameFP}.", "Click to update." },
+                // The model's display name from the page's headphones.json, or the model itself
+                // when it is not listed there.
+                var model = EmbedResourceHandler.GetValue<EmbedResourceHandler.DeviceLocalization, string>(EmbedResourceHandler.Headphones, device.modelNameFP)?.displayName ?? device.modelNameFP;
+                NotificationsHelper.Display(new[] { "Firmware update", $"New firmware is available for {model}.", "Click to update." },
                     (sender, e) => OnDisplayFirmwareUpdateScreen?.Invoke(device.serialKeyFP));
                 Settings.Default.LastFWNotification = DateTime.Now;
                 Settings.Default.Save();
