@@ -31,6 +31,9 @@ namespace InstallerUI
             {
                 _applyStatus = e.Status;
                 _applyIdle.Set();
+                // A run without a window ends here too, also when the apply ran no package.
+                if (Command.Display != Display.Full && Command.Display != Display.Passive)
+                    RunOnUIThread(_window.Dispatcher.InvokeShutdown);
             };
 
             using (var container = new CompositionContainer(new AssemblyCatalog(Assembly.GetExecutingAssembly())))
@@ -49,7 +52,7 @@ namespace InstallerUI
                     _window.Show();
                 }
 
-                // Runs until the window closes or the view model shuts the dispatcher down.
+                // Runs until the window closes or, in a run without a window, the apply completes.
                 Dispatcher.Run();
                 _applyIdle.WaitOne();
                 Engine.Quit(_applyStatus);
