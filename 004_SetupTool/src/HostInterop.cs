@@ -639,7 +639,12 @@ namespace SetupTool
 
         public void OpenUrl(string url)
         {
-            Process.Start(url);
+            // Off Windows the URL goes to xdg-open itself: Mono's shell execute finds xdg-open but
+            // does not run it.
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+                Process.Start("xdg-open", url);
+            else
+                Process.Start(url);
         }
     }
 }
