@@ -4,8 +4,6 @@
 #include "sim.h"
 #include "codec.h"
 
-enum { SUCCESS, REACHED_INVALID_CODE, NULL_POINTER_RECEIVED, WRONG_ALLOCATED_SIZE, MAILSIZE_WRONG,
-       COMMAND_NOT_SUPPORTED, COMMAND_VERSION_NOT_SUPPORTED };
 enum { COMMAND_IND = 0x9C00, COMMAND_RES, COMMAND_REJ, CONFIG_GET, CONFIG_SET, CMD_EXECUTE };
 #define TRACE_CMD_MAX 4  /* UsbPcLogApiCmdType.MAX */
 #define ERR_MAX 3  /* UsbPcLogApiErrType.ERR_MAX */
@@ -35,22 +33,13 @@ unsigned char TargetTraceCpp_HandleIncomingMail(const char* serial, LogCb cb, co
 
 unsigned char TargetTraceCpp_GetRejMailSize(const char* serial, LogCb cb, unsigned char err, unsigned short* size)
 {
-    if (!size) return NULL_POINTER_RECEIVED;
-    if (err >= ERR_MAX) {
-        Log(serial, cb, 3, __func__, "unknown error type %u", err);
-        return COMMAND_NOT_SUPPORTED;
-    }
-    *size = MAIL_HDR;
-    return SUCCESS;
+    unsigned char r = size ? CheckErr(serial, cb, err, ERR_MAX) : NULL_POINTER_RECEIVED;
+    if (r == SUCCESS) *size = MAIL_HDR;
+    return r;
 }
 
 unsigned char TargetTraceCpp_GenerateCommandRejectMail(const char* serial, LogCb cb, unsigned char cmd, unsigned char err,
     unsigned char* data, unsigned short size)
 {
-    if (!data) return NULL_POINTER_RECEIVED;
-    if (size < MAIL_HDR) return WRONG_ALLOCATED_SIZE;
-    if (err >= ERR_MAX) return COMMAND_NOT_SUPPORTED;
-    Mail_SetHdr(data, COMMAND_REJ, cmd, err, MAIL_HDR);
-    Log(serial, cb, 0, __func__, "COMMAND_REJ cmd %u err %u", cmd, err);
-    return SUCCESS;
+    return WriteReject(serial, cb, COMMAND_REJ, cmd, err, ERR_MAX, data, size, MAIL_HDR);
 }

@@ -6,8 +6,6 @@
 #include "sim.h"
 #include "codec.h"
 
-enum { SUCCESS, REACHED_INVALID_CODE, NULL_POINTER_RECEIVED, WRONG_ALLOCATED_SIZE, MAILSIZE_WRONG,
-       COMMAND_NOT_SUPPORTED, COMMAND_VERSION_NOT_SUPPORTED };
 enum { HS_COMMAND_REQ = 0x9B32, HS_COMMAND_CFM, COMMAND_REJ };
 #define US_CMD_MAX 2  /* UsbUsApiCmdHsToSpType.MAX */
 #define ERR_MAX 3  /* UsbUsApiErrType.MAX */
@@ -16,20 +14,8 @@ enum { HS_COMMAND_REQ = 0x9B32, HS_COMMAND_CFM, COMMAND_REJ };
 unsigned char HsUpdateStatusCpp_HandleIncomingMail(const char* serial, LogCb cb, const unsigned char* data, unsigned char size,
     unsigned short* mailType, unsigned char* cmd, uint32_t* callId, unsigned char* err)
 {
-    if (!data || !mailType || !cmd || !callId || !err) return NULL_POINTER_RECEIVED;
-    if (Mail_Len(data, size) < US_LEN) {
-        Log(serial, cb, 3, __func__, "mail of %u bytes has no valid update-status header", size);
-        return MAILSIZE_WRONG;
-    }
-    if (MAIL_TYPE(data) < HS_COMMAND_REQ || MAIL_TYPE(data) > COMMAND_REJ) {
-        Log(serial, cb, 1, __func__, "mail type 0x%04X not handled", MAIL_TYPE(data));
-        return COMMAND_NOT_SUPPORTED;
-    }
-    *mailType = MAIL_TYPE(data);
-    *cmd = MAIL_CMD(data);
-    *callId = data[6] | data[7] << 8 | data[8] << 16 | (uint32_t)data[9] << 24;
-    *err = SUCCESS;
-    Log(serial, cb, 0, __func__, "mail 0x%04X cmd %u callId %u", *mailType, *cmd, *callId);
+    unsigned char r = ReadCallIdMail(serial, cb, "update-status", HS_COMMAND_REQ, COMMAND_REJ, data, size, mailType, cmd, callId, err);
+    if (r != SUCCESS) return r;
     return *cmd >= US_CMD_MAX ? COMMAND_VERSION_NOT_SUPPORTED : SUCCESS;
 }
 
@@ -57,33 +43,18 @@ unsigned char HsUpdateStatusCpp_GenerateCommandConfirmMail(const char* serial, L
 
 unsigned char HsUpdateStatusCpp_GetRejMailSize(const char* serial, LogCb cb, unsigned char err, unsigned char* size)
 {
-    if (!size) return NULL_POINTER_RECEIVED;
-    if (err >= ERR_MAX) {
-        Log(serial, cb, 3, __func__, "unknown error type %u", err);
-        return COMMAND_NOT_SUPPORTED;
-    }
-    *size = US_LEN;
-    return SUCCESS;
+    unsigned char r = size ? CheckErr(serial, cb, err, ERR_MAX) : NULL_POINTER_RECEIVED;
+    if (r == SUCCESS) *size = US_LEN;
+    return r;
 }
 
 unsigned char HsUpdateStatusCpp_GenerateCommandRejectMail(const char* serial, LogCb cb, unsigned char cmd, unsigned char err,
     unsigned char* data, unsigned char size)
 {
-    if (!data) return NULL_POINTER_RECEIVED;
-    if (size < US_LEN) return WRONG_ALLOCATED_SIZE;
-    if (err >= ERR_MAX) return COMMAND_NOT_SUPPORTED;
-    Put(data, COMMAND_REJ, cmd, err, 0);
-    Log(serial, cb, 0, __func__, "COMMAND_REJ cmd %u err %u", cmd, err);
-    return SUCCESS;
+    return WriteReject(serial, cb, COMMAND_REJ, cmd, err, ERR_MAX, data, size, US_LEN);
 }
 
 unsigned char HsUpdateStatusCpp_GetErrorType(const char* serial, LogCb cb, const unsigned char* data, unsigned char size, unsigned char* err)
 {
-    if (!data || !err) return NULL_POINTER_RECEIVED;
-    if (Mail_Len(data, size) < MAIL_HDR || MAIL_TYPE(data) != COMMAND_REJ) {
-        Log(serial, cb, 3, __func__, "not a reject mail");
-        return COMMAND_NOT_SUPPORTED;
-    }
-    *err = MAIL_STATUS(data);
-    return SUCCESS;
+    return GetErrorType(serial, cb, COMMAND_REJ, data, size, err);
 }
