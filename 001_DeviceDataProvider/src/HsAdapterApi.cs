@@ -80,6 +80,7 @@ namespace DeviceDataProvider
         readonly System.Threading.Timer timer;
         DateTime start;
         bool expired;
+        bool disposed;
         public bool Expired { get => expired; }
 
         // Constructor
@@ -100,6 +101,9 @@ namespace DeviceDataProvider
 
         public void Reset()
         {
+            // A disposed timer (update disabled) is left as it is.
+            if (disposed)
+                return;
             // Pushes the next expiry a full TIMEOUT past this call.
             timer.Change(TIMEOUT, TIMEOUT);
             logger.Trace($"Timer reset. Duration {(DateTime.Now - start).TotalSeconds:F2} seconds <{guid}>");
@@ -110,6 +114,7 @@ namespace DeviceDataProvider
         public void Dispose()
         {
             timer.Dispose();
+            disposed = true;
             logger.Trace($"Timer disposed. Duration {(DateTime.Now - start).TotalSeconds:F2} seconds <{guid}>");
         }
     }

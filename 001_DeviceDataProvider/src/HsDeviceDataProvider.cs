@@ -1814,9 +1814,12 @@ namespace DeviceDataProvider
             // Store the serial number.
             string serialKey = MakeSerialKey(hidEventArgs.serialNumber);
             // The context is added before selection succeeds. If a later step returns early, the
-            // key stays present with some handles or the ping timer still null. TryAdd ignores a
-            // second insert under the same key.
-            connectedDevices.TryAdd(serialKey, deviceContext);
+            // key stays present with some handles or the ping timer still null. A second insert
+            // under the same key leaves the first context as it is.
+            if (!connectedDevices.TryAdd(serialKey, deviceContext))
+            {
+                return;
+            }
             deviceContext.serialNumber = string.Copy(hidEventArgs.serialNumber);
 
             // Setup the Hs version 2.0 library.
@@ -1938,27 +1941,27 @@ namespace DeviceDataProvider
             // Remove the handles of the library when device is removed.
             HsDeviceContext myDev;
             string serialKey = MakeSerialKey(hidEventArgs.serialNumber);
-            // If the key was never added, myDev is null and the dereferences below throw.
+            // If the key was never added, or was removed already, myDev is null and there is nothing to release.
             connectedDevices.TryRemove(serialKey, out myDev);
 
             // Remove existing ping timer.
-            if (myDev.pingTimer != null)
+            if (myDev?.pingTimer != null)
             {
                 myDev.pingTimer.Stop();
                 myDev.pingTimer.Dispose();
             }
 
-            if (myDev.config != null)
+            if (myDev?.config != null)
             {
                 myDev.config.CfgMsgEvent -= OnHeadsetConfigEvent;
             }
 
-            if (myDev.callControl != null)
+            if (myDev?.callControl != null)
             {
                 myDev.callControl.HsEvent -= OnHeadsetCcEvent;
             }
 
-            if (myDev.updateStatus != null)
+            if (myDev?.updateStatus != null)
             {
                 myDev.updateStatus.HsEvent -= OnHeadsetStatusEvent;
             }

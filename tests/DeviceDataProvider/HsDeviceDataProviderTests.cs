@@ -182,6 +182,31 @@ namespace Tests.DeviceDataProvider
         }
 
         [Fact]
+        public void UnplugOfABaseWithTwoInterfacesRaisesRemovedForEach()
+        {
+            string devices = File.ReadAllText(TestBases.File), line = TestBases.Base7251 + " 0D9A 0178 Headset Base 7251\n";
+            int removed = 0;
+            bool inserted = false;
+            UsbDeviceEventHandler onRemoved = (s, e) => removed += e.serialKey == Key7251 ? 1 : 0, onInserted = (s, e) => inserted |= e.serialKey == Key7251;
+            Provider.OnDeviceRemoved += onRemoved;
+            Provider.OnDeviceInserted += onInserted;
+            try
+            {
+                File.WriteAllText(TestBases.File, devices + line);
+                System.Threading.Thread.Sleep(1000);
+                File.WriteAllText(TestBases.File, devices.Replace(line, ""));
+                WaitFor(() => removed == 2);
+            }
+            finally
+            {
+                File.WriteAllText(TestBases.File, devices);
+                WaitFor(() => inserted);
+                Provider.OnDeviceRemoved -= onRemoved;
+                Provider.OnDeviceInserted -= onInserted;
+            }
+        }
+
+        [Fact]
         public void ASettingChangedOnTheBaseRaisesOnConfigMessage()
         {
             ConfigMessageArgs message = null;
