@@ -21,19 +21,22 @@ namespace InstallerUI
         private Window _window;
         private IntPtr _windowHandle;
         private int _applyStatus;
-        // Set while no apply runs, so Run quits only after an apply that began has completed.
+        // Set while no apply runs or is planned, so Run quits only after that apply has completed.
         private readonly ManualResetEvent _applyIdle = new ManualResetEvent(true);
 
         protected override void Run()
         {
-            ApplyBegin += (s, e) => _applyIdle.Reset();
-            ApplyComplete += (s, e) =>
+            // A command line uninstall is planned by the view model's DetectComplete, which may close
+            // a window that is not shown before the apply begins.
+            DetectComplete += (s, e) =>
             {
-                _applyStatus = e.Status;
-                _applyIdle.Set();
-                // A run without a window ends here too, also when the apply ran no package.
-                if (Command.Display != Display.Full && Command.Display != Display.Passive)
-                    RunOnUIThread(_window.Dispatcher.InvokeShutdown);
+                if (Command.Action == LaunchAction.Uninstall)
+                    _applyIdle.Reset();
+            };
+            PlanComplete += (s, e) =>
+            {
+                if (e.Status < 0)
+                    _applyIdle.Set();
             };
 
             using (var container = new CompositionContainer(new AssemblyCatalog(Assembly.GetExecutingAssembly())))
@@ -45,6 +48,18 @@ namespace InstallerUI
                 _window = container.GetExportedValue<Window>("MainWindow");
                 // Apply is called on the engine thread, which cannot ask the window for its handle.
                 _windowHandle = new WindowInteropHelper(_window).EnsureHandle();
+
+                // After the view model's handlers, so what it posts when the apply completes runs
+                // before the shutdown.
+                ApplyBegin += (s, e) => _applyIdle.Reset();
+                ApplyComplete += (s, e) =>
+                {
+                    _applyStatus = e.Status;
+                    _applyIdle.Set();
+                    // A run without a window ends here too, also when the apply ran no package.
+                    if (Command.Display != Display.Full && Command.Display != Display.Passive)
+                        RunOnUIThread(_window.Dispatcher.InvokeShutdown);
+                };
 
                 Engine.Detect();
                 if (Command.Display == Display.Full || Command.Display == Display.Passive)

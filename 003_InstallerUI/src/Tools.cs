@@ -18,9 +18,8 @@ namespace InstallerUI {
 
         public BitmapImage GetBitmapFromResource(Bitmap bitmap) {
             try {
-                Bitmap compatibleBitmap = new Bitmap(bitmap);
-
                 BitmapImage bitmapImage = new BitmapImage();
+                using (Bitmap compatibleBitmap = new Bitmap(bitmap))
                 using (var ms = new MemoryStream()) {
                     compatibleBitmap.Save(ms, ImageFormat.Png);
 
@@ -70,6 +69,9 @@ namespace InstallerUI {
                         _logger.Log(e.Message ?? "");
                     }
                     _logger.Log($"{process.ToString()}, {e.Message}");
+                }
+                finally {
+                    process.Dispose();
                 }
             }
 

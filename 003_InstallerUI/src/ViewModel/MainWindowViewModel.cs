@@ -31,6 +31,7 @@ namespace InstallerUI.ViewModel
         private readonly Logger _logger;
         private MainWindow _window;
         private readonly Tools _tools;
+        private bool _packageExecuted;
 
 
         private const string InstallationInProgressMessage = "In progress...";
@@ -148,9 +149,13 @@ namespace InstallerUI.ViewModel
                 _logger.Log("ExecutePackageBegin", ea);
             };
 
-            this._bootstrapper.ExecutePackageComplete += (s, ea) =>
+            // The done page and the post-install work wait until the whole apply has completed,
+            // so every package of the bundle has run. An apply that ran no package leaves them out.
+            this._bootstrapper.ApplyComplete += (s, ea) =>
             {
-                _logger.Log("ExecutePackageComplete", ea);
+                _logger.Log("ApplyComplete", ea);
+                if (!_packageExecuted)
+                    return;
                 _interactionService.RunOnUIThread(() =>
                 {
                     // The direction is inferred from the state seen at detect time. Absent means
@@ -302,9 +307,10 @@ namespace InstallerUI.ViewModel
                 }
             };
 
-            this._bootstrapper.ApplyComplete += (s, ea) =>
+            this._bootstrapper.ExecutePackageComplete += (s, ea) =>
             {
-                _logger.Log("ApplyComplete", ea);
+                _logger.Log("ExecutePackageComplete", ea);
+                _packageExecuted = true;
             };
 
             _bootstrapper.Error += new EventHandler<Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs>(Bootstrapper_Error);
@@ -333,7 +339,9 @@ namespace InstallerUI.ViewModel
         private void Bootstrapper_Error(object sender, Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs e)
         {
             _logger.Log("Bootstrapper_Error", e);
-            MessageBox.Show(e.ErrorMessage);
+            // A quiet or no-UI run is unattended: a modal dialog there would stall the engine.
+            if (_bootstrapper.Command.Display == Display.Full || _bootstrapper.Command.Display == Display.Passive)
+                MessageBox.Show(e.ErrorMessage);
         }
 
         private void SetupEventHandlersForLogging()
@@ -760,9 +768,9 @@ namespace InstallerUI.ViewModel
 
                 _tools.KillInstalledApplication();
                 this._engine.Plan(LaunchAction.Uninstall);
-                // If the window was never shown, the process closes right after planning the
-                // uninstall.
-                if (_window.Visibility != Visibility.Visible)
+                // If the window was never shown, it closes right after planning the uninstall.
+                // DetectComplete runs on the engine thread, so the window is asked on its own.
+                if (_window.Dispatcher.Invoke(() => _window.Visibility) != Visibility.Visible)
                 {
                     CloseImmediately();
                 }
