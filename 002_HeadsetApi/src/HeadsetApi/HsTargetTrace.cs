@@ -93,9 +93,9 @@ namespace HeadsetApi
             UsbPcLogApiMailType mailType = UsbPcLogApiMailType.PC_USB_PC_LOG_API_INVALID_COMMAND;
             UsbPcLogApiCmdType cmd = UsbPcLogApiCmdType.MAX;
 
-            // The mail is passed to native code with a one-byte length, so Convert.ToByte throws
-            // for lengths above 255 even though this check allows up to 65535.
-            if (data.Length == 0 || data.Length>UInt16.MaxValue)
+            // The mail is passed to native code with a one-byte length, so only mails of 1 to 255
+            // bytes are handed over.
+            if (data.Length == 0 || data.Length>255)
             {
                 logger.Warn("Received invalid data on USB from device {0} ({1}). Data size is {2} - Discarding data", DeviceTypeVariantString(device),
                                 device.serialNumber, data.Length);
