@@ -46,6 +46,21 @@ namespace Tests.HeadsetApi
         }
 
         [Fact]
+        public void AFrameEndingJustPastAReportIsReassembledWhole()
+        {
+            // 121 mail bytes announce a length of 124: a 127-byte frame over three 63-byte reports.
+            byte[] mail = Enumerable.Range(1, 121).Select(i => (byte)i).ToArray();
+            byte[] frame = new Eap().CreateFrame(1, 1, mail);
+            var eap = new Eap();
+
+            var payloads = Enumerable.Range(0, 3).Select(i => eap.GetFramePayload(frame.Skip(i * 63).Concat(new byte[63]).Take(63).ToArray()))
+                .Where(p => p != null).ToList();
+
+            Assert.Single(payloads);
+            Assert.Equal(mail, payloads[0].Take(mail.Length));
+        }
+
+        [Fact]
         public void WriteToABaseNotOpenedFailsAndReportsIt()
         {
             var device = HsHidMonitor.FindCompatibleHidDevices().First(d => d.serialNumber == TestBases.Base7431);

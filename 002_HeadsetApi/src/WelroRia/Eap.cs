@@ -153,12 +153,12 @@ namespace WelroRia
             if (startFrameCharacterDetected)
             {
                 // The whole report is appended, padding included, so the buffer can grow past
-                // currentFrameLength; completion is tested with >=.
+                // the frame's end; completion is tested with >=.
                 frameBuffer = (frameBuffer.Concat(report)).ToArray();
 
-                // Compares buffer length with the announced length, not with length plus header,
-                // so completion is approximate and is reached once enough reports have arrived.
-                if (frameBuffer.Length >= currentFrameLength)
+                // The announced length counts the bytes after the DLE and the two length bytes,
+                // so the frame is complete once the buffer holds the length plus those three.
+                if (frameBuffer.Length >= currentFrameLength + 3)
                 {
                     // Resetting before returning makes the next report be treated as a new frame
                     // start.
