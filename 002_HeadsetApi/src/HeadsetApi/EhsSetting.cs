@@ -461,8 +461,8 @@ namespace HeadsetApi
             readPhones(fileEntries, ref phones);
 
 
-            // The results of readPhones are ignored. If one file fails to load, the rest of that
-            // folder is skipped, but the phones read so far still count.
+            // The results of readPhones are ignored. A file that fails to load is skipped, and the
+            // rest of that folder is still read.
             if (phones.Count() == 0)
             {
                 logger.Error("Phone list is empty");
@@ -485,7 +485,16 @@ namespace HeadsetApi
                         continue;
                     }
 
-                    XDocument xDoc = XDocument.Load(fileName);
+                    XDocument xDoc;
+                    try
+                    {
+                        xDoc = XDocument.Load(fileName);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error(e, "Not possible to load xml file, fileName=\"{0}\" - skipping to next file", Path.GetFileName(fileName));
+                        continue;
+                    }
 
                     // root name must be correct
                     if (!xDoc.Root.Name.LocalName.Equals(ELEMENT_ROOT))
@@ -540,7 +549,16 @@ namespace HeadsetApi
                     {
                         continue;
                     }
-                    XDocument xDoc = XDocument.Load(fileNamePath);
+                    XDocument xDoc;
+                    try
+                    {
+                        xDoc = XDocument.Load(fileNamePath);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error(e, "Not possible to load xml file, fileName=\"{0}\" - skipping to next file", Path.GetFileName(fileNamePath));
+                        continue;
+                    }
                     
                     if (xDoc.Root.Attribute(ATTR_NAME) != null &&
                         phoneName == xDoc.Root.Attribute(ATTR_NAME).Value)
@@ -559,7 +577,16 @@ namespace HeadsetApi
                     {
                         continue;
                     }
-                    XDocument xDoc = XDocument.Load(fileNamePath);
+                    XDocument xDoc;
+                    try
+                    {
+                        xDoc = XDocument.Load(fileNamePath);
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error(e, "Not possible to load xml file, fileName=\"{0}\" - skipping to next file", Path.GetFileName(fileNamePath));
+                        continue;
+                    }
                     
                     if (xDoc.Root.Attribute(ATTR_NAME) != null &&
                         phoneName == xDoc.Root.Attribute(ATTR_NAME).Value)
