@@ -42,5 +42,20 @@ namespace Tests.HeadsetApi
                 files.ForEach(File.Delete);
             }
         }
+
+        [Fact]
+        public void ASliderPositionIsLookedUpByTheWholePhoneName()
+        {
+            // Generic files are read first, so "Desk phone 1000" comes before the given "Desk phone 100" (slider C).
+            string file = WritePhone("DeskPhone_1000.xml", "Desk phone 1000", "D", "DESKPHONE-1000");
+            try
+            {
+                Assert.Equal("C", new EhsSetting().getSliderPositionFromName("Desk phone 100"));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
     }
 }

@@ -168,9 +168,9 @@ namespace HeadsetApi
             // get sliderPos association with phoneName
             public string getSliderPosFromName(string phoneName)
             {
-                // This is a substring match and it is case-sensitive, unlike the model lookups.
-                // The first name that contains the text wins, in the order the files were read.
-                Phone phone = phones.Find(x => x.name.Contains(phoneName));
+                // The whole name must match, case-sensitively, unlike the model lookups. Names are
+                // unique in the list, so at most one phone matches.
+                Phone phone = phones.Find(x => x.name == phoneName);
 
                 if (phone != null)
                 {
@@ -183,7 +183,7 @@ namespace HeadsetApi
             // get model association with phoneName
             public string getModel(string phoneName)
             {
-                Phone phone = phones.Find(x => x.name.Contains(phoneName));
+                Phone phone = phones.Find(x => x.name == phoneName);
 
                 if (phone != null)
                 {
