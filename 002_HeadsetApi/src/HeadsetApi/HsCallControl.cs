@@ -192,6 +192,10 @@ namespace HeadsetApi
                     return UsbCcApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
             }
+            else
+            {
+                Marshal.FreeHGlobal(ptr);
+            }
             logger.Trace("Leaving function HsCallControl_SendCommandReject: RetVal = "+ret.ToString());
             return ret;
         }
@@ -434,6 +438,10 @@ namespace HeadsetApi
                     logger.Error("USB_CC_API_SP_COMMAND_IND-->{0} not sent to {1} ({2})", cmd.ToString(), DeviceTypeVariantString(SelectedCCDevice), SelectedCCDevice.serialNumber);
                     return UsbCcApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
+            }
+            else
+            {
+                Marshal.FreeHGlobal(ptr);
             }
             logger.Trace("Leaving function SendCallControlIndication: Retval = "+ret.ToString());
             return ret;

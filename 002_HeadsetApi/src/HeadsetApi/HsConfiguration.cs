@@ -546,8 +546,6 @@ namespace HeadsetApi
 
       retVal = HsConfigurationCpp_GenerateCfgCommandIndicationMail(SelectedScanDevice.serialNumber,
           logCallback, cmdType, pMail, mailSize);
-      // The unmanaged buffer is freed only inside the success branch. When generation fails, it is
-      // not released.
       if (retVal == UsbCfgApiStatusType.SUCCESS)
       {
         logger.Trace("CommandIndicationMail generated: " + retVal.ToString());
@@ -568,6 +566,10 @@ namespace HeadsetApi
 
           return UsbCfgApiStatusType.COMMAND_UNSUCCESSFULL;
         }
+      }
+      else
+      {
+        Marshal.FreeHGlobal(pMail);
       }
 
       logger.Trace("Leaving function SendDeviceScanGetHsInfo: RetVal = " + retVal.ToString());
@@ -632,6 +634,10 @@ namespace HeadsetApi
 
           return UsbCfgApiStatusType.COMMAND_UNSUCCESSFULL;
         }
+      }
+      else
+      {
+        Marshal.FreeHGlobal(pMail);
       }
 
       logger.Trace("Leaving function SendDeviceScanCommandReject: RetVal = " + retVal.ToString());
@@ -882,6 +888,10 @@ namespace HeadsetApi
           return UsbCfgApiStatusType.COMMAND_UNSUCCESSFULL;
         }
       }
+      else
+      {
+        Marshal.FreeHGlobal(pMail);
+      }
 
       logger.Trace("Leave function HsConfiguration_SendCommandIndication: RetVal = " + retVal.ToString());
 
@@ -970,6 +980,10 @@ namespace HeadsetApi
           return UsbCfgApiStatusType.COMMAND_UNSUCCESSFULL;
         }
       }
+      else
+      {
+        Marshal.FreeHGlobal(pMail);
+      }
 
       logger.Trace("Leaving function HsConfiguration_SendEhsCommandIndication: status = " + retVal.ToString());
 
@@ -1028,6 +1042,10 @@ namespace HeadsetApi
 
           return UsbCfgApiStatusType.COMMAND_UNSUCCESSFULL;
         }
+      }
+      else
+      {
+        Marshal.FreeHGlobal(pMail);
       }
 
       logger.Trace("Leaving function HsConfiguration_SendCommandReject: RetVal = " + retVal.ToString());

@@ -184,6 +184,10 @@ namespace HeadsetApi
                     return UsbPcLogApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
             }
+            else
+            {
+                Marshal.FreeHGlobal(ptr);
+            }
             logger.Trace("Leaving function HsTargetLog_SendCommandReject: RetVal = "+ret.ToString());
             return ret;
         }

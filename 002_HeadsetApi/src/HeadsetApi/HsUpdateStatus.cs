@@ -203,7 +203,6 @@ namespace HeadsetApi
             byte[] managedArray = new byte[mailSize];
 
             retVal = HsUpdateStatusCpp_GenerateCommandConfirmMail(SelectedHidDevice.serialNumber, logCallback, cmd, callId, unmanagedPointer, mailSize);
-            // If generation fails, the unmanaged buffer is not freed on this path.
             if (retVal == UsbUsApiStatusType.SUCCESS)
             {
                 logger.Trace("CommandConfirmMail generated: " + retVal.ToString());
@@ -222,6 +221,10 @@ namespace HeadsetApi
                     logger.Error("USB_US_API_HS_COMMAND_CFM-->{0} not sent to {1} ({2})", cmd.ToString(), DeviceTypeVariantString(SelectedHidDevice), SelectedHidDevice.serialNumber);
                     return UsbUsApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
+            }
+            else
+            {
+                Marshal.FreeHGlobal(unmanagedPointer);
             }
             logger.Trace("Leaving function HsUpdateStatus_SendCommandConfirm: RetVal = " + retVal.ToString());
             return retVal;
@@ -276,6 +279,10 @@ namespace HeadsetApi
                     logger.Error("USB_US_API_SP_COMMAND_REJ-->{0} not sent to {1} ({2})", cmd.ToString(), DeviceTypeVariantString(SelectedHidDevice), SelectedHidDevice.serialNumber);
                     return UsbUsApiStatusType.COMMAND_UNSUCCESSFULL;
                 }
+            }
+            else
+            {
+                Marshal.FreeHGlobal(unmanagedPointer);
             }
             logger.Trace("Leaving function HsUpdateStatus_SendCommandReject: RetVal = " + retVal.ToString());
             return retVal;
