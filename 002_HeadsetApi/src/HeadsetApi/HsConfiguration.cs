@@ -320,9 +320,15 @@ namespace HeadsetApi
         case UsbCfgApiStatusType.TIMEOUT:
           logger.Info("USB_CFG_API_COMMAND_REJ-->TIMEOUT received from headset {0} ({1}), resending command.\nCmd: {2}",
               DeviceTypeVariantString(device), device.serialNumber, cmdType);
-          // A TIMEOUT reject always causes a resend through the plain path, even for EHS commands,
-          // which would then go out without their payload.
-          HsConfiguration_SendCommandIndication(cmdType);
+          // EHS commands are resent with their payload through the EHS path, as above.
+          if (cmdType == UsbCfgApiCmdType.SET_EHS_CONFIG || cmdType == UsbCfgApiCmdType.SET_EHS_AUDIO_2_CONFIG)
+          {
+            HsConfiguration_SendEhsCommandIndication(cmdType, setPhoneName);
+          }
+          else
+          {
+            HsConfiguration_SendCommandIndication(cmdType);
+          }
           break;
         default:
           break;
