@@ -76,6 +76,7 @@ namespace HeadsetApi
           {
             LogManager.Configuration.LoggingRules.Remove(rule);
           }
+          LogManager.ReconfigExistingLoggers();
         }
         catch (Exception ex)
         {
