@@ -2122,7 +2122,7 @@ namespace HeadsetApi
         int count = 0;
         // The loop polls up to 15 times, one second apart, so it blocks for at most about 15 s
         // while another thread finishes selecting a device. If SelectedDevice is still null
-        // afterwards, the next lines dereference it.
+        // afterwards, CANNOT_FIND_DEVICE is returned with an empty deviceInfo.
         while (SelectedDevice == null && count < 15)
         {
           count++;
@@ -2131,6 +2131,10 @@ namespace HeadsetApi
         }
 
         deviceInfo = new DeviceInfo();
+        if (SelectedDevice == null)
+        {
+          return UsbCfgApiStatusType.CANNOT_FIND_DEVICE;
+        }
         deviceInfo.DeviceType = SelectedDevice.DevType;
         deviceInfo.SerialNumber = SelectedDevice.serialNumber;
         deviceInfo.DevicePath = SelectedDevice.devicePath;
