@@ -447,9 +447,9 @@ namespace DeviceDataProvider
             config.GetHeadsetDeviceInfo(out deviceInfo);
 
             var device = new Device();
-            // Throws if deviceInfo or its SerialNumber is null. An empty serial number is reported
-            // as device not found.
-            string serialNumber = string.Copy(deviceInfo.SerialNumber);
+            // An empty serial number, or none when no device could be selected, is reported as
+            // device not found.
+            string serialNumber = string.Copy(deviceInfo.SerialNumber ?? string.Empty);
             if (string.IsNullOrEmpty(serialNumber))
             {
                 throw new DeviceDataProviderException(Resources.DeviceNotFound, string.Format(Resources.DeviceWithSerialKeyWasNotFound, serialKey), ErrorType.ERROR_DEVICE_NOT_FOUND);

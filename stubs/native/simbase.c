@@ -99,8 +99,6 @@ void SimBase_Send(SimBase* sb, const unsigned char* mail, int len, unsigned char
     Base* b = sb->priv;
     unsigned char f[4096 + 8];
     int L = len + 3;
-    /* the host reassembles only until 63*n >= L, so avoid lengths that would cut the frame */
-    while (L > 60 && (L % HIDSIM_REPORT == 0 || L % HIDSIM_REPORT >= 61)) L++;
     if (L + 3 > (int)sizeof f) return;
     memset(f, 0, sizeof f);
     f[0] = 0x10; f[1] = L >> 8; f[2] = L & 0xFF; f[3] = (txseq++ & 15) << 4; f[4] = programId; f[5] = 1;
