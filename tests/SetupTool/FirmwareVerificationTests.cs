@@ -63,5 +63,16 @@ namespace Tests.SetupTool
 
             Assert.Equal("ERROR_FWU_MISSING_SIGNATURE_FILE", (string)JObject.Parse(Verify(firmware))["errorType"]);
         }
+
+        [Fact]
+        public void AFileIsVerifiedWhateverTheWorkingFolder()
+        {
+            File.WriteAllText(firmware, "HSFW firmware");
+            Sign();
+            string cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(Path.GetTempPath());
+            try { Assert.Equal("\"Success\"", host.VerifyFirmware(firmware, firmware + ".sig")); }
+            finally { Directory.SetCurrentDirectory(cwd); }
+        }
     }
 }

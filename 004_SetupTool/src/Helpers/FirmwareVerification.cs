@@ -1,6 +1,7 @@
 using NLog;
 using System;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
@@ -81,14 +82,13 @@ namespace SetupTool.Helpers
                     //"$$Version$$" to "x.x.x.x" and so variable developmentVersion is returning null.
                     if (isDeployed)
                     {
-                        // The path is built from the current working directory, not the
-                        // executable's folder, so the certificate is found only when the process
-                        // starts in the folder that holds "certificates".
-                        certificate = Directory.GetCurrentDirectory() + CERTIFICATE;
+                        // The path is built from the executable's folder, which holds
+                        // "certificates", whatever the working directory.
+                        certificate = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + CERTIFICATE;
                     }
                     else
                     {
-                        certificate = Directory.GetCurrentDirectory() + CERTIFICATE_DEVELOPERVERSION;
+                        certificate = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + CERTIFICATE_DEVELOPERVERSION;
                     }
 
                     var certificate2 = new X509Certificate2(certificate);
