@@ -14,8 +14,8 @@ namespace Tests.SetupTool
             state.ResetStateToDefault();
         }
 
-        private static SoftphoneCallState Call(string uid, bool ringing = false, bool inCall = false, bool held = false) =>
-            new SoftphoneCallState(uid, null) { Ringing = ringing, InCall = inCall, Held = held };
+        private static SoftphoneCallState Call(string uid, bool ringing = false, bool inCall = false, bool held = false, bool muted = false) =>
+            new SoftphoneCallState(uid, null) { Ringing = ringing, InCall = inCall, Held = held, Muted = muted };
 
         private static bool BaseIs(string calls) => Sim.BaseIs(TestBases.Base7431, calls);
 
@@ -57,6 +57,15 @@ namespace Tests.SetupTool
 
             Assert.Equal(new[] { "r", "a", "h" }, state.ActiveCalls.Select(c => c.UID));
             Assert.True(BaseIs("ring=1 hook=off mute=0 hold=1"));
+        }
+
+        [Fact]
+        public void ANewMutedCallHoldsTheMutedOneAndKeepsTheBaseMuted()
+        {
+            state.UpdateState(Call("a", inCall: true, muted: true));
+            state.UpdateState(Call("b", inCall: true, muted: true));
+
+            Assert.True(BaseIs("ring=0 hook=off mute=1 hold=1"));
         }
     }
 }
