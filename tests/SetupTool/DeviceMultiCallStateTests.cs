@@ -67,5 +67,15 @@ namespace Tests.SetupTool
 
             Assert.True(BaseIs("ring=0 hook=off mute=1 hold=1"));
         }
+
+        [Fact]
+        public void AnsweringMutedWhileAMutedCallIsActiveKeepsTheBaseMuted()
+        {
+            state.UpdateState(Call("a", inCall: true, muted: true));
+            state.UpdateState(Call("r", ringing: true));
+            state.UpdateState(Call("r", inCall: true, muted: true));
+
+            Assert.True(BaseIs("ring=0 hook=off mute=1 hold=1"));
+        }
     }
 }

@@ -438,6 +438,7 @@ namespace SetupTool.CallControl
                     logger.Trace("PC->Target: Hold " + currentActiveCall.UID);
                     deviceDataProvider.MuteOff(serialKey, 0);
                     logger.Trace("PC->Target: MuteOff " + currentActiveCall.UID);
+                    Muted = false;
 
                     if (Ringing)
                     {
