@@ -77,5 +77,16 @@ namespace Tests.SetupTool
 
             Assert.True(BaseIs("ring=0 hook=off mute=1 hold=1"));
         }
+
+        [Fact]
+        public void EndingAMutedCallWhileAnotherIsHeldShowsOnHoldUnmuted()
+        {
+            state.UpdateState(Call("h", inCall: true));
+            state.UpdateState(Call("h", inCall: true, held: true));
+            state.UpdateState(Call("a", inCall: true, muted: true));
+            state.UpdateState(new SoftphoneCallState("a", null) { Ended = true });
+
+            Assert.Equal("On Hold", DeviceStatePresenter.StateToString(state));
+        }
     }
 }

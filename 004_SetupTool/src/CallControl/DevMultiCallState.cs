@@ -637,6 +637,7 @@ namespace SetupTool.CallControl
             logger.Trace("PC->Target: HookOn " + prevState.UID);
             deviceDataProvider.MuteOff(serialKey, 0);
             logger.Trace("PC->Target: MuteOff " + prevState.UID);
+            Muted = false;
             InCall = Held = (GetFirstHeld() != null);
 
             SoftphoneCallState ringingCall = GetFirstRinging();
