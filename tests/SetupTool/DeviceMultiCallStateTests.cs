@@ -88,5 +88,17 @@ namespace Tests.SetupTool
 
             Assert.Equal("On Hold", DeviceStatePresenter.StateToString(state));
         }
+
+        [Fact]
+        public void ACallMutedWhileRingingRingsNoMoreOnceEnded()
+        {
+            state.UpdateState(Call("r", ringing: true));
+            state.UpdateState(Call("r", ringing: true, muted: true));
+            state.UpdateState(Call("r", inCall: true, muted: true));
+            state.UpdateState(new SoftphoneCallState("r", null) { Ended = true });
+
+            Assert.Empty(state.ActiveCalls);
+            Assert.True(BaseIs("ring=0 hook=on"));
+        }
     }
 }

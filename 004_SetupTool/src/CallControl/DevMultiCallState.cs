@@ -317,10 +317,12 @@ namespace SetupTool.CallControl
         }
 
         /// <summary>
-        /// RingOn is sent even if the device is already ringing.
+        /// RingOn is sent even if the device is already ringing. A call already listed under the
+        /// same UID (a changed ringing state) is replaced.
         /// </summary>
         void HandleNewIncomingCall(SoftphoneCallState newState)
         {
+            ActiveCalls.RemoveAll(c => c.UID == newState.UID);
             ActiveCalls.Insert(0, newState);
             deviceDataProvider.RingOn(serialKey, 0);
             logger.Trace("PC->Target: RingOn " + newState.UID);
