@@ -26,6 +26,7 @@ namespace SetupTool.Softphones.Galdevia
         private static NLog.Logger callControlLogger = NLog.LogManager.GetLogger("callControl");
         private System.Timers.Timer timer;
         private StreamWriter pipeStreamWriter;
+        private readonly object pipeWriteLock = new object();
         /// <summary>
         /// Get the AssemblyProduct attribute from the 
         /// manifest. This Must contain the Galdevia DevConnect Program ID.
@@ -127,19 +128,25 @@ namespace SetupTool.Softphones.Galdevia
         /// <summary>
         /// Writes one NUL-terminated JSON message to the pipe. When not connected the message is
         /// dropped, and write errors are logged and swallowed, so callers never see a failed send.
+        /// The timer, the read loop and device events send from their own threads, so the writer
+        /// is read once and each message is written whole under a lock.
         /// </summary>
         private void SendJsonRequest(string jsonRequest)
         {
             try
             {
-                if (pipeStreamWriter != null)
+                var writer = pipeStreamWriter;
+                if (writer != null)
                 {
                     logger.Trace("Request to Galdevia: {0}", JsonHelper.Prettify(jsonRequest));
                     // Each message ends in a NUL character, which marks the end of the message on
                     // the pipe.
                     string toSend = jsonRequest.Trim() + "\0";
-                    pipeStreamWriter.Write(toSend);
-                    pipeStreamWriter.Flush();
+                    lock (pipeWriteLock)
+                    {
+                        writer.Write(toSend);
+                        writer.Flush();
+                    }
                 }
             }
             catch (Exception ex)
