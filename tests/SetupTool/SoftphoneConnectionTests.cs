@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using SetupTool.Softphones;
 using SetupTool.Softphones.Galdevia;
 using SetupTool.Softphones.MS;
@@ -9,6 +11,15 @@ namespace Tests.SetupTool
 {
     public class SoftphoneConnectionTests
     {
+        /// <summary>A softphone whose connection pass takes 3 s, longer than Disable waits; it notes the thread of each pass.</summary>
+        private class SlowPhone : SoftphoneBase
+        {
+            public readonly List<Thread> Passes = new List<Thread>();
+            public override string Name => "Slow phone";
+            public override USBInterfaceType USBInterfaceType => USBInterfaceType.HSAPI;
+            protected override void ConnectToSoftphone() { lock (Passes) Passes.Add(Thread.CurrentThread); Thread.Sleep(3000); }
+        }
+
         [Fact]
         public void SkypeIsConnectedWhileTheClientIsSignedIn()
         {
@@ -37,6 +48,20 @@ namespace Tests.SetupTool
             var oneX = new GaldeviaOneXAgent(Sim.Provider);
             new SoftphonesList(Sim.Provider, new DeviceStatesList(Sim.Provider)).Register(oneX);
             Assert.False(oneX.Enabled);
+        }
+
+        [Fact]
+        public void EnablingAgainWhileTheOldWorkerSleepsLeavesOneWorker()
+        {
+            var phone = new SlowPhone();
+            phone.Enable();
+            Thread.Sleep(200);
+            phone.Disable(shutDownMode: true);
+            phone.Enable();
+            Thread.Sleep(2000);
+            phone.Disable(shutDownMode: true);
+
+            lock (phone.Passes) Assert.Equal(2, phone.Passes.Count);
         }
     }
 }

@@ -118,8 +118,9 @@ namespace SetupTool.Softphones
 
         private void StayConnected()
         {
-            // Each pass is expected to sleep, so this loop polls rather than spins.
-            while (Enabled && !DoNotConnect)
+            // Each pass is expected to sleep, so this loop polls rather than spins. A worker whose
+            // Disable stopped waiting for it ends after its pass, even if Enable has run since.
+            while (Enabled && workerThread == Thread.CurrentThread && !DoNotConnect)
             {
                 ConnectToSoftphone();
             }
