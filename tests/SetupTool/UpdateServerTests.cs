@@ -11,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using SetupTool;
 using SetupTool.Helpers;
 using SetupTool.Models;
+using SetupTool.Notifications;
 using SetupTool.Updates;
 using Xunit;
 
@@ -197,6 +198,18 @@ namespace Tests.SetupTool
 
             if (Environment.OSVersion.Platform != PlatformID.Win32NT)
                 Assert.Equal(WinVersion.Unknown, WinAPIHelper.GetWinVersion());
+        }
+
+        [Fact]
+        public void AToastOfThreeLinesShowsAllThree()
+        {
+            var shown = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(shown);
+            try { new SetupToolToastNotification(new[] { "Firmware update", "New firmware", "Click to update." }).ShowNotification(); }
+            finally { Console.SetOut(console); }
+
+            Assert.Contains(": Firmware update | New firmware | Click to update.", shown.ToString());
         }
     }
 }

@@ -56,7 +56,7 @@ namespace SetupTool.Notifications
                 $"file:///{Path.GetDirectoryName(Assembly.GetEntryAssembly().Location)}/Resources/logo_notification.png";
             ToastTemplateType template;
             // The count is capped at three: 2 lines pick ImageAndText02, 3 or more pick
-            // ImageAndText03, and 0 or 1 pick ImageAndText01.
+            // ImageAndText04 (three texts), and 0 or 1 pick ImageAndText01.
             int linesCount = _lines.Length;
             if (linesCount > 3) linesCount = 3;
             switch (linesCount)
@@ -65,7 +65,7 @@ namespace SetupTool.Notifications
                     template = ToastTemplateType.ToastImageAndText02;
                     break;
                 case 3:
-                    template = ToastTemplateType.ToastImageAndText03;
+                    template = ToastTemplateType.ToastImageAndText04;
                     break;
                 case 4:
                     template = ToastTemplateType.ToastImageAndText04;
