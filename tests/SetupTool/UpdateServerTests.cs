@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 using DeviceDataProvider;
 using Newtonsoft.Json.Linq;
 using SetupTool;
@@ -210,6 +211,24 @@ namespace Tests.SetupTool
             finally { Console.SetOut(console); }
 
             Assert.Contains(": Firmware update | New firmware | Click to update.", shown.ToString());
+        }
+
+        [Fact]
+        public void ClickingTheBalloonActivatesOnlyTheLastNotification()
+        {
+            var tray = new SysTrayMenu();
+            typeof(HostInterop).Assembly.GetType("SetupTool.Program").GetField("sysTrayMenu", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, tray);
+            var activated = new List<string>();
+            foreach (var title in new[] { "First", "Second" })
+            {
+                var balloon = new SetupToolBalloonNotification(new[] { title, "New firmware" });
+                balloon.OnActivated += (sender, e) => activated.Add(title);
+                balloon.ShowNotification();
+            }
+            typeof(NotifyIcon).GetMethod("OnBalloonTipClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(tray.trayIcon, new object[] { EventArgs.Empty });
+            tray.trayIcon.Dispose();
+
+            Assert.Equal(new[] { "Second" }, activated);
         }
     }
 }

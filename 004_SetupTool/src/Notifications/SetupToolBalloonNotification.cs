@@ -8,6 +8,7 @@ namespace SetupTool.Notifications
         private readonly string title;
         private readonly string text;
         private readonly int duration = 10000;
+        private static EventHandler shownBalloonActivated;
 
         public event EventHandler OnActivated;
 
@@ -26,10 +27,12 @@ namespace SetupTool.Notifications
             var trayIcon = Program.sysTrayMenu.trayIcon;
             if (trayIcon != null)
             {
-                // Removing before adding keeps one subscription on the shared tray icon, so
-                // repeated calls raise OnActivated once per click.
-                trayIcon.BalloonTipClicked -= BalloonActivated;
-                trayIcon.BalloonTipClicked += BalloonActivated;
+                // Removing the last shown notification's handler before adding this one's keeps one
+                // subscription on the shared tray icon, so a click raises OnActivated of the latest
+                // notification only, once.
+                trayIcon.BalloonTipClicked -= shownBalloonActivated;
+                shownBalloonActivated = BalloonActivated;
+                trayIcon.BalloonTipClicked += shownBalloonActivated;
                 trayIcon.ShowBalloonTip(duration, title, text, ToolTipIcon.Info);
             }
         }
