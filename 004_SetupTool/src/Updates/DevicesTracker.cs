@@ -18,6 +18,7 @@ namespace SetupTool.Updates
         private IDeviceDataProvider deviceDataProvider;
         private static readonly NLog.Logger logger = LogManager.GetCurrentClassLogger();
         private DateTime allowToRunAfter = DateTime.Now;
+        private bool stopped;
 
 
         public DevicesTracker(IDeviceDataProvider deviceDataProvider)
@@ -31,7 +32,7 @@ namespace SetupTool.Updates
 
         public void Stop()
         {
-
+            stopped = true;
             timer.Stop();
         }
 
@@ -50,7 +51,8 @@ namespace SetupTool.Updates
             try
             {
                 // The timer is stopped while devices are reported, so a slow run cannot overlap
-                // the next tick. The finally block always restarts it, even after an exception.
+                // the next tick. The finally block restarts it, even after an exception, unless
+                // Stop was called.
                 timer.Stop();
                 // While DisableFor is in effect, ticks do nothing but still reschedule, so
                 // reporting resumes on the next tick after the time runs out.
@@ -67,7 +69,8 @@ namespace SetupTool.Updates
             finally
             {
                 timer.Interval = 540000; //Timer will be executed again at about 9min from here.
-                timer.Start();
+                if (!stopped)
+                    timer.Start();
             }
         }
 

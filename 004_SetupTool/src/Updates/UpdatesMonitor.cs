@@ -28,6 +28,7 @@ namespace SetupTool.Updates
         private readonly object checkLock = new object();
         private TimeSpan interval;
         private DateTime allowToRunAfter = DateTime.Now;
+        private bool stopped;
 
         public event Action OnDisplayAppUpdateScreen;
         public event Action<string> OnDisplayFirmwareUpdateScreen;
@@ -91,6 +92,7 @@ namespace SetupTool.Updates
 
         public void Stop()
         {
+            stopped = true;
             timer.Stop();
         }
 
@@ -104,7 +106,8 @@ namespace SetupTool.Updates
             finally
             {
                 timer.Interval = interval.TotalMilliseconds;
-                timer.Start();
+                if (!stopped)
+                    timer.Start();
             }
         }
 
