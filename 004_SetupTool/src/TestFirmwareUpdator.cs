@@ -39,13 +39,20 @@ namespace SetupTool
                 currentStatus = state.Key;
                 currentPercent = state.Value;
 
-                // At DeviceRestarting the device is unplugged for six seconds and then plugged back in. A
-                // caller polling during this time sees 99 percent for about eight seconds in all.
+                // At DeviceRestarting the device is unplugged for six seconds and then plugged back in,
+                // also when StopUpdate aborts the wait. A caller polling during this time sees 99
+                // percent for about eight seconds in all.
                 if (currentStatus == FirmwareUpdateState.DeviceRestarting)
                 {
                     provider.UnplugDevice(serialKey);
-                    Thread.Sleep(6000);
-                    provider.PlugInDevice(serialKey);
+                    try
+                    {
+                        Thread.Sleep(6000);
+                    }
+                    finally
+                    {
+                        provider.PlugInDevice(serialKey);
+                    }
                 }
                 // Each stage stays visible for two seconds. UpToDate is the last stage set, so it
                 // is still reported after the thread ends.
