@@ -29,12 +29,12 @@ namespace SetupTool.Helpers
             contextMenu.MenuItems.Add("Open", OpenItem_Click);
             exitMenuItem = contextMenu.MenuItems.Add("Exit", ExitItem_Click);
 
-            // The entry assembly name stays as the tooltip if the title lookup throws one of the
-            // two caught exceptions.
+            // The entry assembly name stays as the tooltip if the assembly has no title or the
+            // title lookup throws one of the two caught exceptions.
             string name = Assembly.GetEntryAssembly().GetName().Name;
             try
             {
-                name = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title;
+                name = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>()?.Title ?? name;
             }
             catch (ArgumentNullException e)
             {
