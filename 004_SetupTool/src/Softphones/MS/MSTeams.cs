@@ -25,6 +25,8 @@ namespace SetupTool.Softphones.MS
             try
             {
                 Process[] processes = Process.GetProcessesByName(PROCESS_NAME);
+                foreach (var process in processes)
+                    process.Dispose();
                 // Events fire only when the running state changes, so repeated polls with the same
                 // result stay silent.
                 if (processes.Length > 0 && !Connected)
