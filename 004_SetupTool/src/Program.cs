@@ -440,24 +440,29 @@ namespace SetupTool
             try
             {
                 // A fresh enumerator is created on every status message, so endpoints plugged in
-                // after startup are still found.
-                var deviceEnumerator = new MMDeviceEnumerator();
-                var captureDevices = deviceEnumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
-                foreach (var captureDevice in captureDevices)
+                // after startup are still found; it and each endpoint are disposed after use.
+                using (var deviceEnumerator = new MMDeviceEnumerator())
                 {
-                    // Each active capture endpoint is matched to a headset by its friendly name;
-                    // endpoints whose name resolves to another serial, or to none, are skipped, so
-                    // one event can change several endpoints that map to the same serial.
-                    var serialKey = deviceDataProvider.GetSerialKeyFromFriendlyName(captureDevice.FriendlyName, AudioDeviceType.RecordingDevice);
-                    if (args.serialKey != serialKey)
-                        continue;
+                    var captureDevices = deviceEnumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
+                    foreach (var captureDevice in captureDevices)
+                    {
+                        using (captureDevice)
+                        {
+                            // Each active capture endpoint is matched to a headset by its friendly name;
+                            // endpoints whose name resolves to another serial, or to none, are skipped, so
+                            // one event can change several endpoints that map to the same serial.
+                            var serialKey = deviceDataProvider.GetSerialKeyFromFriendlyName(captureDevice.FriendlyName, AudioDeviceType.RecordingDevice);
+                            if (args.serialKey != serialKey)
+                                continue;
 
-                    // The Windows capture endpoint is muted exactly when the event type is
-                    // MuteOn and unmuted for every other event type, so adding a new event type
-                    // unmutes the microphone.
-                    captureDevice.AudioEndpointVolume.Mute = args.hsEvent == HeadsetStatusEventType.MuteOn;
+                            // The Windows capture endpoint is muted exactly when the event type is
+                            // MuteOn and unmuted for every other event type, so adding a new event type
+                            // unmutes the microphone.
+                            captureDevice.AudioEndpointVolume.Mute = args.hsEvent == HeadsetStatusEventType.MuteOn;
 
-                    logger.Trace("Mute status for Windows device has been set to: {0}", args.hsEvent);
+                            logger.Trace("Mute status for Windows device has been set to: {0}", args.hsEvent);
+                        }
+                    }
                 }
             }
             catch (Exception ex)
