@@ -22,7 +22,7 @@ namespace SetupTool
             // object see the restart.
             if (downloadStatuses.TryGetValue(url, out fileDownloadStatus))
             {
-                // Skips a restart only when the URL is queued, or done and its file still exists.
+                // Skips a restart only when the URL is downloading, or done and its file still exists.
                 // A Failed or Cancelled status always restarts, and so does a Done one whose file
                 // was deleted.
                 if (fileDownloadStatus.State == FileDownloadState.Downloading
