@@ -472,6 +472,20 @@ namespace HeadsetApi
             return true;
         }
 
+        // load an xml file; null, logged, when it cannot be loaded, so the caller skips to the next file
+        private XDocument loadXml(string fileName)
+        {
+            try
+            {
+                return XDocument.Load(fileName);
+            }
+            catch (Exception e)
+            {
+                logger.Error(e, "Not possible to load xml file, fileName=\"{0}\" - skipping to next file", Path.GetFileName(fileName));
+                return null;
+            }
+        }
+
         // read a list of xml files 
         private bool readPhones(string[] fileEntries, ref PhoneList phones)
         {
@@ -485,14 +499,9 @@ namespace HeadsetApi
                         continue;
                     }
 
-                    XDocument xDoc;
-                    try
+                    XDocument xDoc = loadXml(fileName);
+                    if (xDoc == null)
                     {
-                        xDoc = XDocument.Load(fileName);
-                    }
-                    catch (Exception e)
-                    {
-                        logger.Error(e, "Not possible to load xml file, fileName=\"{0}\" - skipping to next file", Path.GetFileName(fileName));
                         continue;
                     }
 
@@ -549,14 +558,9 @@ namespace HeadsetApi
                     {
                         continue;
                     }
-                    XDocument xDoc;
-                    try
+                    XDocument xDoc = loadXml(fileNamePath);
+                    if (xDoc == null)
                     {
-                        xDoc = XDocument.Load(fileNamePath);
-                    }
-                    catch (Exception e)
-                    {
-                        logger.Error(e, "Not possible to load xml file, fileName=\"{0}\" - skipping to next file", Path.GetFileName(fileNamePath));
                         continue;
                     }
                     
@@ -577,14 +581,9 @@ namespace HeadsetApi
                     {
                         continue;
                     }
-                    XDocument xDoc;
-                    try
+                    XDocument xDoc = loadXml(fileNamePath);
+                    if (xDoc == null)
                     {
-                        xDoc = XDocument.Load(fileNamePath);
-                    }
-                    catch (Exception e)
-                    {
-                        logger.Error(e, "Not possible to load xml file, fileName=\"{0}\" - skipping to next file", Path.GetFileName(fileNamePath));
                         continue;
                     }
                     
