@@ -15,11 +15,11 @@ namespace SetupTool.Updates
         {
             var jObject = JObject.Parse(json);
 
-            var filterToken = (jObject).SelectToken("deviceSettings.audioPrompt.voicePromptLanguage");
+            var filterToken = jObject.SelectToken("deviceSettings.audioPrompt.voicePromptLanguage");
             if (filterToken == null) return json; //Value was absent in the JSON.
             if (!(filterToken.Parent is JProperty)) return json;
 
-            var vplString = ((object)filterToken).ToString();
+            var vplString = filterToken.ToString();
             var vplInt = 0;
 
             if (int.TryParse(vplString, out vplInt)) return json; //We've got int and don't want to look for a corresponding string.
