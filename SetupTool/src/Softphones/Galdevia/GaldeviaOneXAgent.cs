@@ -188,8 +188,6 @@ namespace SetupTool.Softphones.Galdevia
 
         public override void SendEventToSoftphone(SoftphoneEventType eventType, string uid)
         {
-            var jsonString = string.Empty;
-
             if (!uid.Contains("GaldeviaOneX_"))
                 return;
 
