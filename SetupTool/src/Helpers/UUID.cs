@@ -23,22 +23,22 @@ namespace SetupTool.Helpers
 
         public UUID()
         {
-            uint m1 = 0;
-            uint m2 = 0;
+            uint machineSum = 0;
+            uint userSum = 0;
             // Adds the GUID's four 32-bit words at offsets 0, 4, 8 and 12, and uint addition wraps
             // on overflow. Words that are zero are skipped, which leaves the sum unchanged; e.g.
-            // words 1, 2, 3 and 4 give m1 = 10.
+            // words 1, 2, 3 and 4 give machineSum = 10.
             MachineGuid.ToByteArray().Select((v, i) => (uint)((i % 4 == 0) ? BitConverter.ToUInt32(MachineGuid.ToByteArray(), i) : 0))
                 .Where(consider => consider != 0).ToList()
-                .ForEach(i => m1 = m1 + i);
+                .ForEach(i => machineSum = machineSum + i);
 
             CurrentUser.ToByteArray().Select((v, i) => (uint)((i % 4 == 0) ? BitConverter.ToUInt32(CurrentUser.ToByteArray(), i) : 0))
                 .Where(consider => consider != 0).ToList()
-                .ForEach(i => m2 = m2 + i);
+                .ForEach(i => userSum = userSum + i);
 
             // The XOR of both sums as eight uppercase hex digits, e.g. 0x1A ^ 0x03 gives
             // "00000019".
-            _id = (m1 ^ m2).ToString("X8");
+            _id = (machineSum ^ userSum).ToString("X8");
         }
         #endregion
 
