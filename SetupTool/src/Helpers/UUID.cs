@@ -28,11 +28,11 @@ namespace SetupTool.Helpers
             // Adds the GUID's four 32-bit words at offsets 0, 4, 8 and 12, and uint addition wraps
             // on overflow. Words that are zero are skipped, which leaves the sum unchanged; e.g.
             // words 1, 2, 3 and 4 give machineSum = 10.
-            MachineGuid.ToByteArray().Select((v, i) => (uint)((i % 4 == 0) ? BitConverter.ToUInt32(MachineGuid.ToByteArray(), i) : 0))
+            MachineGuid.ToByteArray().Select((v, i) => (i % 4 == 0) ? BitConverter.ToUInt32(MachineGuid.ToByteArray(), i) : 0)
                 .Where(consider => consider != 0).ToList()
                 .ForEach(i => machineSum = machineSum + i);
 
-            CurrentUser.ToByteArray().Select((v, i) => (uint)((i % 4 == 0) ? BitConverter.ToUInt32(CurrentUser.ToByteArray(), i) : 0))
+            CurrentUser.ToByteArray().Select((v, i) => (i % 4 == 0) ? BitConverter.ToUInt32(CurrentUser.ToByteArray(), i) : 0)
                 .Where(consider => consider != 0).ToList()
                 .ForEach(i => userSum = userSum + i);
 
