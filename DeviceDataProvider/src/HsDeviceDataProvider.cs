@@ -1708,7 +1708,7 @@ namespace DeviceDataProvider
         private bool IsFWUEnabled(string serialKey)
         {
             return _HsFirmwareUpdate.SelectedFwuDevice != null &&
-                   MakeSerialKey(((UsbHid.HidDevice)_HsFirmwareUpdate.SelectedFwuDevice).serialNumber) == serialKey &&
+                   MakeSerialKey(_HsFirmwareUpdate.SelectedFwuDevice.serialNumber) == serialKey &&
                    _callbackHandler.IsFwuEnabled();
         }
 
@@ -1897,7 +1897,7 @@ namespace DeviceDataProvider
             }
 
             // Get product information from configuration file and register product
-            if (((HsCommunication)deviceContext.config).SelectedDevice.DevType == "7451")
+            if (deviceContext.config.SelectedDevice.DevType == "7451")
             {
                 status = deviceContext.config.HsConfiguration_SetTimeDate();
                 if (status != UsbCfgApiStatusType.SUCCESS)
