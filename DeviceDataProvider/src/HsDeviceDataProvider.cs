@@ -2219,8 +2219,7 @@ namespace DeviceDataProvider
         {
             // The serial key is the serial number without its last 4 characters. Example:
             // "ABCDEFGH12" becomes "ABCDEF". A number of 4 characters or fewer is kept whole.
-            int maxSerialSuffixLength = serialSuffixLength;
-            int returnLength = serialNumber.Length > maxSerialSuffixLength ? serialNumber.Length - maxSerialSuffixLength : serialNumber.Length;
+            int returnLength = serialNumber.Length > serialSuffixLength ? serialNumber.Length - serialSuffixLength : serialNumber.Length;
             return serialNumber.Substring(0, returnLength);
         }
 
@@ -2231,10 +2230,9 @@ namespace DeviceDataProvider
         /// <returns>The presentation version of the serial number.</returns>
         private string MakePresentationSN(string serialNumber)
         {
-            int maxSerialSuffixLength = serialSuffixLength;
             // Inserts a dash before the last 4 characters. Example: "ABCDEFGH12" becomes
             // "ABCDEF-GH12". A number of 4 characters or fewer just gets a trailing dash.
-            int returnLength = serialNumber.Length > maxSerialSuffixLength ? serialNumber.Length - maxSerialSuffixLength : 0;
+            int returnLength = serialNumber.Length > serialSuffixLength ? serialNumber.Length - serialSuffixLength : 0;
             if (returnLength == 0)
             {
                 return serialNumber + '-';
