@@ -1985,12 +1985,12 @@ namespace DeviceDataProvider
 
         public List<string> GetPhoneNames()
         {
-            var phoneName = new HeadsetApi.EhsSetting().getPhoneNames();
+            var phoneNames = new HeadsetApi.EhsSetting().getPhoneNames();
             // "-" is always the first entry, matching the placeholder that GetSettings returns
             // when the host is not provisioned.
-            phoneName.Insert(0, DEFAULT_PHONE_NAME);
+            phoneNames.Insert(0, DEFAULT_PHONE_NAME);
 
-            return phoneName;
+            return phoneNames;
         }
 
         /// <summary>
