@@ -845,8 +845,7 @@ namespace InstallerUI.ViewModel
 
         private void CloseMethod()
         {
-            IUIInteractionService v = _interactionService;
-            v.CloseUIAndExit();
+            _interactionService.CloseUIAndExit();
         }
 
         private void CloseImmediately()
@@ -854,8 +853,7 @@ namespace InstallerUI.ViewModel
             // The closing handler is removed first so closing is not intercepted.
             _window.Closing -= _window.OnWindowClosing;
             _logger.Log("Uninstall: CloseUIAndExit");
-            IUIInteractionService v = _interactionService;
-            v.CloseUIAndExit();
+            _interactionService.CloseUIAndExit();
         }
 
         private void LaunchAndCloseMethod()
