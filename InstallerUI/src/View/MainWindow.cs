@@ -114,11 +114,11 @@ namespace InstallerUI.View
       try
       {
         // Convert string to a readable format of the RichTextBox
-        string xamlText = Properties.Resources.license;
+        string rtfText = Properties.Resources.license;
         // The license text is turned into bytes with the system default code page so the RTF
         // loader can read it.
-        var xamlBytes = System.Text.Encoding.Default.GetBytes(xamlText);
-        var ms = new System.IO.MemoryStream(xamlBytes);
+        var rtfBytes = System.Text.Encoding.Default.GetBytes(rtfText);
+        var ms = new System.IO.MemoryStream(rtfBytes);
         // Any load error is shown to the user instead of failing the control's construction.
         RichTextBoxLicense.Selection.Load(ms, DataFormats.Rtf);
       }
