@@ -280,18 +280,18 @@ namespace HsHid
 
             var FindDevice = UsbHid.HidDevice.FindDevice(nVid, nPid, typeof(HsHidDevice));
             // Cast throws if FindDevice yields an object that is not an HsHidDevice.
-            List<HsHidDevice> tmp1 = FindDevice.Cast<HsHidDevice>().ToList();
+            List<HsHidDevice> devices = FindDevice.Cast<HsHidDevice>().ToList();
 
             //Write Device Type in every list element
-            foreach (var i in tmp1)
+            foreach (var device in devices)
             {
                 // Tags each found device with the model string passed in, because several
                 // vendor/product pairs map to the same model.
-                i.DevType = DevType;
+                device.DevType = DevType;
             }
 
             // Returns an empty list when nothing matches that vendor/product pair.
-            return tmp1;
+            return devices;
         }
 
         public static List<HsHidDevice> FindCompatibleHidDevices()
