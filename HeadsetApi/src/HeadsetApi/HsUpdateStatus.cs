@@ -75,12 +75,12 @@ namespace HeadsetApi
                 return false;
 
             //checks MSB 2 bytes of data and check whhether it falls under presence command or not.
-            UsbUsApiMailType mailTpe = (UsbUsApiMailType)BitConverter.ToUInt16(data, 0);
-            switch ((UInt16)mailTpe)
+            UsbUsApiMailType mailType = (UsbUsApiMailType)BitConverter.ToUInt16(data, 0);
+            switch (mailType)
             {
-                case (UInt16)UsbUsApiMailType.PC_USB_US_API_COMMAND_REJ:
-                case (UInt16)UsbUsApiMailType.PC_USB_US_API_HS_COMMAND_CFM:
-                case (UInt16)UsbUsApiMailType.PC_USB_US_API_HS_COMMAND_REQ:
+                case UsbUsApiMailType.PC_USB_US_API_COMMAND_REJ:
+                case UsbUsApiMailType.PC_USB_US_API_HS_COMMAND_CFM:
+                case UsbUsApiMailType.PC_USB_US_API_HS_COMMAND_REQ:
                     return true;
             }
 
