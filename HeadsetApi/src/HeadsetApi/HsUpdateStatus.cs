@@ -213,8 +213,7 @@ namespace HeadsetApi
                 // SelectedHidDevice, not to the device the request came from.
                 if (SelectedHidDevice.Write(1, 2, managedArray) == true)
                 {
-                    string temp = "USB_US_API_HS_COMMAND_CFM-->" + cmd.ToString() + " sent successfully to " + DeviceTypeVariantString(SelectedHidDevice) + "(" + SelectedHidDevice.serialNumber + ")";
-                    logger.Info(temp);
+                    logger.Info("USB_US_API_HS_COMMAND_CFM-->" + cmd.ToString() + " sent successfully to " + DeviceTypeVariantString(SelectedHidDevice) + "(" + SelectedHidDevice.serialNumber + ")");
                 }
                 else
                 {
