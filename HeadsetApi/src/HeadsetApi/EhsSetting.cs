@@ -82,7 +82,7 @@ namespace HeadsetApi
             private bool allowAdd(string phoneModel, string phoneName, string sliderPos)
             {
                 // check length
-                if (phoneName.Length > PHONE_NAME_MAX_VALUE || phoneName.Length < 1)
+                if (phoneName.Length > PHONE_NAME_MAX_VALUE || phoneName.Length < PHONE_NAME_MIN_VALUE)
                 {
                     logger.Warn("Invalid length of phoneName=\"{0}\"", phoneName);
                     return false;
@@ -90,7 +90,7 @@ namespace HeadsetApi
 
                 // The slider position must be exactly one character long. This matches the
                 // PHONE_SLIDERPOS limits of 1.
-                if (sliderPos.Length > 1 || sliderPos.Length < 1)
+                if (sliderPos.Length > PHONE_SLIDERPOS_MAX_VALUE || sliderPos.Length < PHONE_SLIDERPOS_MIN_VALUE)
                 {
                     logger.Warn("Invalid length of sliderPos=\"{0}\"", sliderPos);
                     return false;
