@@ -356,12 +356,12 @@ namespace HeadsetApi
       //from different applications arriving at same time (like
       //SetupTool sending an EQA command and TrueVoice reacting on
       //and calling OnCfgMail)
-      ushort mailType = BitConverter.ToUInt16(data, 0);
+      UsbCfgApiMailType mailType = (UsbCfgApiMailType)BitConverter.ToUInt16(data, 0);
 
       // Only mail type words 0x9900 to 0x9902 (read little-endian from the first two bytes) are
       // handled here. Any other mail on the same HID device is ignored, because this handler runs
       // for every incoming mail.
-      if ((mailType >= 0x9900) && (mailType <= 0x9902))
+      if ((mailType >= UsbCfgApiMailType.PC_USB_CFG_API_COMMAND_IND) && (mailType <= UsbCfgApiMailType.PC_USB_CFG_API_COMMAND_REJ))
       {
         return true;
       }
