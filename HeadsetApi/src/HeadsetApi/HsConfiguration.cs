@@ -2290,7 +2290,7 @@ namespace HeadsetApi
       // The byte cast keeps only the low 8 bits, so 0x165 would be checked as 0x65 (101). The
       // added check against 101 uses the full value, so only 0 to 100 that are also defined enum
       // members are returned.
-      if (Enum.IsDefined(typeof(ConfBatteryStatusType), (byte)battLevel) && battLevel < 101)
+      if (Enum.IsDefined(typeof(ConfBatteryStatusType), (byte)battLevel) && battLevel < (uint)ConfBatteryStatusType.MAX)
       {
         retVal = (ConfBatteryStatusType)battLevel;
       }
