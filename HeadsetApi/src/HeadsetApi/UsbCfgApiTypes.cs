@@ -437,11 +437,11 @@ namespace HeadsetApi
     // Priority for incoming calls from USB and Bluetooth
     public enum ConfPrioIncCallType : byte
     {
-        RITY_INCOMING_CALL_USB,      // 0 - Audio is set to USB (default, ALVOVIK7141 only USB is supported)
-        RITY_INCOMING_CALL_BT,       // 1 - Audio is set to Bluetooth
-        RITY_INCOMING_CALL_MAX,
-        RITY_INCOMING_CALL_UNSUPPORTED = 0xfe,      // SR7131 1.60, SR7132 1.60, SR7240 x.xx 
-        RITY_INCOMING_CALL_NOT_SET = 0xff
+        PRIORITY_INCOMING_CALL_USB,      // 0 - Audio is set to USB (default, ALVOVIK7141 only USB is supported)
+        PRIORITY_INCOMING_CALL_BT,       // 1 - Audio is set to Bluetooth
+        PRIORITY_INCOMING_CALL_MAX,
+        PRIORITY_INCOMING_CALL_UNSUPPORTED = 0xfe,      // SR7131 1.60, SR7132 1.60, SR7240 x.xx 
+        PRIORITY_INCOMING_CALL_NOT_SET = 0xff
     };
 
     // Speakerphone type 
